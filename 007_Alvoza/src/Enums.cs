@@ -1,0 +1,124 @@
+namespace Alvoza
+{
+    public enum LogEntryActionType
+    {
+        /// <summary>
+        /// These numbers identify audit log entries, so existing values keep their meaning and
+        /// should not be renumbered.
+        /// </summary>
+        AddMember = 1,                     // User Added to group
+        RemoveMember = 2,                  // User Removed from group
+        DenyAddRequest = 3,                // Add Request Denied
+        DenyLeaveRequest = 4,              // Leave Request Denied
+        AddCoOwner = 5,                    // Coowner Added
+        RemoveCoOwner = 6,                 // Coowner Removed
+        ChangedOwner = 7,                  // Group Owner Changed
+        CreateGroup = 8,                   // Group Created
+        UpdateGroupInformation = 9,        // Information about group updated
+        DeleteGroup = 10,                  // Group deleted
+        AddRequestToJoin = 11,             // User added request to join group
+        AddRequestToLeave = 12,            // User added request to leave group
+        AddMembersFromAnotherGroup = 13,   // All members of a group added as individuals
+        AddedExistingGroup = 14,           // Existing single group added
+        AddMultipleMembers = 15,           // Multiple members added at once
+        RemoveMultipleMembers = 16,        // Multiple members removed at once
+    }
+
+    public enum MembershipEditMode
+    {
+        SelfService = 1,              // Self Service
+        OwnerNotified = 2,            // Open but Owner Notified
+        OwnerApprovalRequired = 3,    // Owner Approval Required
+    }
+
+    public enum DomainFlags
+    {
+        None = 0,
+        RestrictManagement = 1,
+    }
+
+    public enum CoOwnerRights
+    {
+        CoOwnersFullRights = 0,
+        CoOwnersEditMembershipOnly = 1,
+    }
+
+    public enum GroupFlags
+    {
+        None = 0,
+        /// <summary>
+        /// Bit values that can be combined: 3 means both flags are set.
+        /// </summary>
+        AllowMembersToRemove = 1,    // Allow Members to Remove warning only
+        TurnOffMembershipChangeNotifications = 2,    // Turn off Membership Change notifications to Owner(s) / CoOwner(s)
+    }
+
+    public enum GroupType
+    {
+        /// <summary>
+        /// Distribution group types carry only the scope bit; security group types also set the top
+        /// bit, which makes them negative as an int.
+        /// </summary>
+        DLDomainLocal = 4,
+        DLGlobal = 2,
+        DLUniversal = 8,
+        /// <summary>
+        /// Built-in (1) and domain local (4) scope bits together with the security bit; unchecked
+        /// is needed because the value only fits as a negative int.
+        /// </summary>
+        SGBuiltIn = unchecked((int)-2147483643),
+        SGDomainLocal = unchecked((int)-2147483644),
+        SGGlobal = unchecked((int)-2147483646),
+        SGUniversal = unchecked((int)-2147483640),
+    }
+
+    public enum DeliveryReport
+    {
+        None = 0,    // None
+        ToOwner = 1,    // Notify only group Owner(s) when request is not approved
+        ToOriginator = 2,    // Notify only the originator when request is not approved
+    }
+
+    public enum RequestType
+    {
+        Join = 1,    // Request to Join
+        Remove = 2,    // Request to Leave
+    }
+
+    public enum NameType
+    {
+        UnknownName = 0,
+        FullyQualifiedDN = 1,
+        SamCompatible = 2,
+        DisplayName = 3,
+        /// <summary>
+        /// These values are not consecutive; they match the name format codes passed to the name
+        /// translation service, so they must not be renumbered.
+        /// </summary>
+        UniqueId = 6,
+        NameCanonical = 7,
+        UPN = 8,
+        NameDNSDomain = 12,
+    }
+
+    public enum RequestState
+    {
+        ApprovalRequired = 1,
+    }
+
+    public enum CoOwnerType
+    {
+        Unknown = 0,
+        User = 1,
+        Group = 2,
+    }
+
+    /// <summary>
+    /// Bit flags that can be combined, so every new member needs its own distinct bit.
+    /// </summary>
+    public enum GlobalAdditionalFlags : int
+    {
+        NO_GROUPS_AS_MEMBERS_BIT = 0x00000001,    // Do not display local/hidden/built-in groups as members
+        DONT_SHOW_OPTION_TO_DISALLOW_REQUESTS_BIT = 0x00000002,    // SENSITIVE-DO NOT CHANGE THIS VALUE
+    }
+}
