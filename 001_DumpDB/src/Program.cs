@@ -23,7 +23,7 @@ namespace DumpDB
                 string name = null;
                 string domain = null;
                 // Name and domain start as null and are printed as given.
-                Utilities.GetNameAndDomainFromGroupTextualSid(sTextualSid, ref name, ref domain);
+                Utilities.GetNameAndDomainFromGroupTextualSid(sTextualSid, out name, out domain);
                 Console.WriteLine("Group Name     - " + domain + "\\" + name);                
                 Console.WriteLine("Group Sid      - " + sTextualSid);
                 Console.WriteLine("EditMode       - " + groupReader.GetInt32(1).ToString());

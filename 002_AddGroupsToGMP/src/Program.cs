@@ -101,8 +101,8 @@ namespace AddGroupsToGMP
                 System.Security.Principal.WindowsIdentity currentIdentity = System.Security.Principal.WindowsIdentity.GetCurrent();
 
                 // The account running the tool is recorded as the group's manager.
-                Utilities.ParseAccountName(currentIdentity.Name, ref managerDomainName, ref managerSamName);
-                Utilities.ParseAccountName(groupAccountName, ref groupDomainName, ref groupSamName);
+                Utilities.ParseAccountName(currentIdentity.Name, out managerDomainName, out managerSamName);
+                Utilities.ParseAccountName(groupAccountName, out groupDomainName, out groupSamName);
 
 
                 group = new Group(groupDomainName, groupSamName, managerDomainName, managerSamName);
@@ -171,7 +171,7 @@ namespace AddGroupsToGMP
             string domainName = null;
 
             // The outputs are passed in the opposite order from AddGroup's calls.
-            Utilities.ParseAccountName(accountName, ref samName, ref domainName);
+            Utilities.ParseAccountName(accountName, out samName, out domainName);
 
             // Rows are keyed by the value parsed into domainName, a backslash and the SID, not by
             // the bare SID.

@@ -170,7 +170,7 @@ namespace ChangeOutlookSetting
 
                 // An empty or null name means the SID did not resolve, and the group is counted as
                 // a failure without contacting a domain controller.
-                Utilities.GetNameAndDomainFromGroupTextualSid(groupSid, ref accountName, ref domainName);
+                Utilities.GetNameAndDomainFromGroupTextualSid(groupSid, out accountName, out domainName);
                 if ((accountName == null) || ("" == accountName))
                 {
                     Console.WriteLine("!!!***** Unable to find group in directory NOT UPDATED - " + groupSid);

@@ -121,4 +121,68 @@ namespace Alvoza
         NO_GROUPS_AS_MEMBERS_BIT = 0x00000001,    // Do not display local/hidden/built-in groups as members
         DONT_SHOW_OPTION_TO_DISALLOW_REQUESTS_BIT = 0x00000002,    // SENSITIVE-DO NOT CHANGE THIS VALUE
     }
+
+    /// <summary>
+    /// Status numbers returned by the membership and request calls, the notification ids passed to
+    /// NotifyOwnerAndCoOwners (these index NotificationMessages and take its ids), and the page
+    /// message numbers, which are kept apart from every status number the code returns.
+    /// </summary>
+    public enum MessageId
+    {
+        // Notification subject and body ids, as in NotificationMessages.
+        JoinRequestSubject = NotificationMessages.JoinRequestSubmittedSubject,
+        JoinRequestBody = NotificationMessages.JoinRequestSubmittedBody,
+        AddedMemberSubject = NotificationMessages.MemberAddedSubject,
+        AddedMemberBody = NotificationMessages.MemberAddedBody,
+        RemoveRequestSubject = NotificationMessages.RemoveRequestSubmittedSubject,
+        RemoveRequestBody = NotificationMessages.RemoveRequestSubmittedBody,
+        RemovedMemberSubject = NotificationMessages.MemberRemovedSubject,
+        RemovedMemberBody = NotificationMessages.MemberRemovedBody,
+        DeleteGroupSubject = NotificationMessages.GroupDeletionSubject,
+        DeleteGroupBody = NotificationMessages.GroupDeletionBody,
+        ChangedOwnerSubject = NotificationMessages.OwnerChangedSubject,
+        ChangedOwnerBody = NotificationMessages.OwnerChangedBody,
+        AddedMembersFromGroupSubject = NotificationMessages.AddedMembersFromGroupSubject,
+        AddedMembersFromGroupBody = NotificationMessages.AddedMembersFromGroupBody,
+        AddedMembersSubject = NotificationMessages.MultipleMembersAddedSubject,
+        AddedMembersBody = NotificationMessages.MultipleMembersAddedBody,
+        RemovedMembersSubject = NotificationMessages.MultipleMembersRemovedSubject,
+        RemovedMembersBody = NotificationMessages.MultipleMembersRemovedBody,
+
+        // Status numbers returned by Utilities.
+        MemberAdded = 3,
+        JoinRequestAdded = 14,
+        RemoveRequestAdded = 15,
+        MemberRemoved = 18,
+        GroupMemberAdded = 25,
+        PublicFolderAdded = 26,
+        ContactAdded = 27,
+        MemberNotRemoved = 32,
+
+        // Page messages.
+        GroupOUNoExist = 41,
+        DLCreate = 42,
+        SGCreate = 43,
+        DLUpdate = 44,
+        SGUpdate = 45,
+        AttemptedUpdateNotOwner = 46,
+        UpdateGroup = 47,
+        CreateGroup = 48,
+        ExchangeUpdateFailed = 49,
+        GroupExists = 50,
+        MinimumNameLength = 51,
+        IllegalCharsInGroupName = 52,
+        IllegalCharsInEmailAddress = 53,
+        IllegalCharsInEmailAddressNameEmailSame = 54,
+        IllegalCharsInEmailAddress2007NameEmailSame = 55,
+        IllegalCharsInEmailAddress2007NameEmailDiffer = 56,
+        DLEmailInUse = 58,
+        DLEmailInUseNameSame = 59,
+        DLNoEmailName = 60,
+        MembersAdded = 61,
+        SomeMembersNotAdded = 62,
+        MembersRemoved = 63,
+        SomeMembersNotRemoved = 65,
+        CannotRemoveAdministrator = 66,
+    }
 }

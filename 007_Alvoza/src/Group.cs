@@ -63,7 +63,7 @@ namespace Alvoza
 		private bool _IsCoOwner = false;
 		private bool _IsDomainAdmin = false;
 		private bool _IsHelpServices = false;
-		private CoOwnerRights _CoOwnerRights = CoOwnerRights.FullRights;
+		private CoOwnerRights _CoOwnerRights = CoOwnerRights.CoOwnersFullRights;
 		#endregion
 		#region Support for Delivery Reports
 		private DeliveryReport _DeliveryReport = DeliveryReport.None;
@@ -575,7 +575,7 @@ namespace Alvoza
 			else
 				snapshot = snapshot + "Unknown";
 			snapshot = snapshot + "\n";
-			if (_CoOwnerRights == CoOwnerRights.FullRights)
+			if (_CoOwnerRights == CoOwnerRights.CoOwnersFullRights)
 				snapshot = snapshot + "\tCoOwners have full rights to change the group.\n";
 			else
 				snapshot = snapshot + "\tCoOwners have rights only to change the group membership.\n";
@@ -912,7 +912,7 @@ namespace Alvoza
 					if (sqlReader.Read())
 					{
 						// Find out if the user is more rights than Co-Owner rights in this group.
-						if (_CoOwnerRights == CoOwnerRights.FullRights)
+						if (_CoOwnerRights == CoOwnerRights.CoOwnersFullRights)
 						{
 							_IsOwner = true;
 						}

@@ -311,5 +311,83 @@ namespace Alvoza
 			}
 			return retval;
 		}
+
+		public static unsafe bool GetSid(string accountName, byte[] sid, int sidLength)
+		{
+			Int32 cbSid = sidLength;
+			Int32 cchDomain = 256;
+			Int32 use = 0;
+			// The referenced domain is not needed; the string only gives the call its buffer.
+			string domainBuffer = new string(' ', cchDomain);
+			fixed (byte* pSid = sid)
+			{
+				return LookupAccountName(null, accountName, pSid, &cbSid, domainBuffer, &cchDomain, &use);
+			}
+		}
+
+		public static unsafe string GetName(byte[] sid)
+		{
+			Int32 cchName = 257;
+			Int32 cchDomain = 257;
+			Int32 use = 0;
+			char[] szName = new char[cchName];
+			char[] szDomain = new char[cchDomain];
+			fixed (byte* pSid = sid)
+			fixed (char* pszName = szName, pszDomain = szDomain)
+			{
+				if (!LookupAccountSidW(null, pSid, pszName, &cchName, pszDomain, &cchDomain, &use))
+				{
+					return null;
+				}
+				return new string(pszDomain) + "\\" + new string(pszName);
+			}
+		}
+
+		public static unsafe string GetTextualSid(byte[] sid)
+		{
+			Int32 cchStringSid = 257;
+			char[] szStringSid = new char[cchStringSid];
+			fixed (byte* pSid = sid)
+			fixed (char* pszStringSid = szStringSid)
+			{
+				if (!ConvertToTextualSid(pSid, pszStringSid, &cchStringSid))
+				{
+					return null;
+				}
+				return new string(pszStringSid);
+			}
+		}
+
+		public static unsafe byte[] GetBinarySid(string textualSid)
+		{
+			Int32 cbSid = 128;
+			byte[] sid = new byte[cbSid];
+			fixed (char* pszStringSid = textualSid)
+			fixed (byte* pSid = sid)
+			{
+				if (!ConvertFromTextualSid(pszStringSid, pSid, &cbSid))
+				{
+					return null;
+				}
+			}
+			// A SID is 8 bytes followed by four for each of its sub-authorities.
+			byte[] binarySid = new byte[8 + 4 * sid[1]];
+			Array.Copy(sid, binarySid, binarySid.Length);
+			return binarySid;
+		}
+
+		public static unsafe string GetNewName(string name, NameType from, NameType to)
+		{
+			Int32 nSize = 1025;
+			char[] szNewName = new char[nSize];
+			fixed (char* pszName = name, pszNewName = szNewName)
+			{
+				if (!TranslateNameW(pszName, (int)from, (int)to, pszNewName, &nSize))
+				{
+					return null;
+				}
+				return new string(pszNewName);
+			}
+		}
 	}
 }
