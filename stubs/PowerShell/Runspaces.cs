@@ -1,9 +1,10 @@
-// Stand-in for the Windows PowerShell host (System.Management.Automation) as the Exchange 2007
-// management shell is reached through it. Only the members the project calls are here.
-// Until the mail issue gives it behaviour, Pipeline.Invoke throws NotImplementedException.
+// Stand-in for the Windows PowerShell host (System.Management.Automation) with the Exchange 2007
+// management shell snap-in. Only the members the project calls are here; the one cmdlet,
+// Set-DistributionGroup, changes the group's mail and display name in the directory data through
+// the directory stand-in.
 using System;
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.DirectoryServices;
 
 namespace System.Management.Automation
 {
@@ -28,9 +29,15 @@ namespace System.Management.Automation.Runspaces
             return new RunspaceConfiguration();
         }
 
+        public const string ExchangeSnapIn = "Microsoft.Exchange.Management.PowerShell.Admin";
+
         public void AddPSSnapIn(string name, out PSSnapInException warning)
         {
             warning = null;
+            if (!ExchangeSnapIn.Equals(name, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new PSSnapInException("The Windows PowerShell snap-in '" + name + "' is not installed on this machine.");
+            }
         }
     }
 
@@ -60,7 +67,43 @@ namespace System.Management.Automation.Runspaces
 
         public Collection<PSObject> Invoke()
         {
-            throw new NotImplementedException();
+            foreach (Command command in Commands)
+            {
+                if (!command.CommandText.Equals("Set-DistributionGroup", StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new InvalidOperationException("The term '" + command.CommandText + "' is not recognized as a cmdlet.");
+                }
+                SetDistributionGroup(command);
+            }
+            return new Collection<PSObject>();
+        }
+
+        private static void SetDistributionGroup(Command command)
+        {
+            string identity = (string)command.Value("Identity");
+            string domainController = (string)command.Value("DomainController");
+            if (identity == null || domainController == null)
+            {
+                throw new InvalidOperationException("Set-DistributionGroup needs -Identity and -DomainController.");
+            }
+            string name = identity.Replace("\\", "\\5c").Replace("*", "\\2a").Replace("(", "\\28").Replace(")", "\\29");
+            DirectorySearcher searcher = new DirectorySearcher(new DirectoryEntry("LDAP://" + domainController),
+                "(&(objectClass=group)(|(sAMAccountName=" + name + ")(name=" + name + ")))");
+            SearchResult result = searcher.FindOne();
+            if (result == null)
+            {
+                throw new InvalidOperationException("The operation couldn't be performed because object '" + identity + "' couldn't be found.");
+            }
+            DirectoryEntry group = result.GetDirectoryEntry();
+            if (command.Value("WindowsEmailAddress") != null)
+            {
+                group.Properties["mail"].Value = command.Value("WindowsEmailAddress");
+            }
+            if (command.Value("DisplayName") != null)
+            {
+                group.Properties["displayName"].Value = command.Value("DisplayName");
+            }
+            group.CommitChanges();
         }
     }
 
@@ -78,6 +121,18 @@ namespace System.Management.Automation.Runspaces
         public string CommandText { get; }
 
         public CommandParameterCollection Parameters { get; } = new CommandParameterCollection();
+
+        internal object Value(string name)
+        {
+            foreach (CommandParameter parameter in Parameters)
+            {
+                if (parameter.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
+                {
+                    return parameter.Value;
+                }
+            }
+            return null;
+        }
     }
 
     public class CommandParameterCollection : Collection<CommandParameter>
