@@ -1,12 +1,11 @@
 # Builds every part, stand-in and C library into build/ (git-ignored); `make test` runs the tests.
 BUILD := $(CURDIR)/build
-XUNIT := $(HOME)/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
 
 .PHONY: all test clean native
 all: native
 	dotnet build GMP.sln -nologo -v:q
 
--include stubs/Win32/native.mk
+include stubs/Win32/native.mk
 
 test: all
 	bash tests/run-tests.sh

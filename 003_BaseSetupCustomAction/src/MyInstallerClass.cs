@@ -63,7 +63,7 @@ namespace BaseSetupCustomAction
             string domainName = null;
             int size = 0;
             char[] chars = new char[513];
-            char[] domainNameIn = flatDomainName.ToCharArray();
+            char[] domainNameIn = (flatDomainName + "\0").ToCharArray();
             fixed (char* flatName = domainNameIn)
             {
                 fixed (char* buf = chars)

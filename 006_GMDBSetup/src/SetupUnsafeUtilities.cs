@@ -79,7 +79,7 @@ namespace GMDBSetup
 
       char[] fdomchars = new char[513];
 
-      char[] charName = flatDomainName.ToCharArray();
+      char[] charName = (flatDomainName + "\0").ToCharArray();
 
       fixed (char* fDom = charName, pfName = fdomchars)
       {

@@ -151,9 +151,9 @@ namespace Alvoza
 			string strDomainNameFQDN = null;
 			Int32 length = 0;
 			char[] szDomainNameFQDN = new char[513];
-			char[] szNameToCheck = flatDomainName.ToCharArray();
-			// The input array has no terminating null, so the native side must not read past its
-			// length.
+			char[] szNameToCheck = (flatDomainName + "\0").ToCharArray();
+			// The input array ends with a terminating null, which is where the native side stops
+			// reading.
 			fixed (char* pszDomainNameFQDN = szDomainNameFQDN, pszDomainName = szNameToCheck)
 			{
 				Int32 hr = GetDNSDomainName(pszDomainName, pszDomainNameFQDN, &length);
@@ -170,7 +170,7 @@ namespace Alvoza
 			string strDomainNameFlat = null;
 			Int32 length = 0;
 			char[] szDomainNameFlat = new char[513];
-			char[] szNameToCheck = dnsDomainName.ToCharArray();
+			char[] szNameToCheck = (dnsDomainName + "\0").ToCharArray();
 			fixed (char* pszDomainNameFlat = szDomainNameFlat, pszDomainName = szNameToCheck)
 			{
 				Int32 hr = GetFlatDomainName(pszDomainName, pszDomainNameFlat, &length);

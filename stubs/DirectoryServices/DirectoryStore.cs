@@ -239,12 +239,14 @@ namespace System.DirectoryServices
             return Domains().Find(d => string.Equals(d.First("nETBIOSName"), flatName, StringComparison.OrdinalIgnoreCase));
         }
 
-        // The domain a server name stands for: a DC's host name (or its short name) or the domain's DNS name.
+        // The domain a server name stands for: a DC's host name (or its short name) or the domain's DNS
+        // or flat name (serverless binding).
         public Node DomainByServer(string server)
         {
             foreach (Node d in Domains())
             {
-                if (string.Equals(d.First("dnsRoot"), server, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(d.First("dnsRoot"), server, StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(d.First("nETBIOSName"), server, StringComparison.OrdinalIgnoreCase))
                     return d;
                 foreach (Node n in Nodes)
                 {

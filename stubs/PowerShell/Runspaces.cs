@@ -81,10 +81,12 @@ namespace System.Management.Automation.Runspaces
         private static void SetDistributionGroup(Command command)
         {
             string identity = (string)command.Value("Identity");
-            string domainController = (string)command.Value("DomainController");
-            if (identity == null || domainController == null)
+            // Without a domain controller the cmdlet works in the domain this machine belongs to.
+            string domainController = (string)command.Value("DomainController") ??
+                (string)new DirectoryEntry("WinNT://localhost").Properties["domain"].Value;
+            if (identity == null)
             {
-                throw new InvalidOperationException("Set-DistributionGroup needs -Identity and -DomainController.");
+                throw new InvalidOperationException("Set-DistributionGroup needs -Identity.");
             }
             string name = identity.Replace("\\", "\\5c").Replace("*", "\\2a").Replace("(", "\\28").Replace(")", "\\29");
             DirectorySearcher searcher = new DirectorySearcher(new DirectoryEntry("LDAP://" + domainController),

@@ -1,0 +1,87 @@
+#!/usr/bin/env bash
+# Starts a program of this project here as its user would on Windows, with the stand-ins it needs:
+#   ./run.sh DumpDB | AddGroupsToGMP | ChangeOutlookSetting | ManageErrorLog [args]
+#   ./run.sh install | uninstall | example
+# Run state (directory data, registry, databases, mail, site folder) lives in $GMP_STATE
+# (state/ by default), made from stubs/data when missing. Needs root (accounts, port 25).
+set -euo pipefail
+ROOT=$(cd "$(dirname "$0")" && pwd)
+BIN=$ROOT/build/bin
+STATE=${GMP_STATE:-$ROOT/state}
+SQL_PORT=${GMP_SQL_PORT:-1433}
+SERVICE_ACCOUNT='CORP\gmpsvc'
+INSTALLER_ACCOUNT='CORP\Administrator'
+export MONO_IOMAP=all MONO_REGISTRY_PATH=$STATE/registry NTLM_USER_FILE=$ROOT/stubs/data/ntlm_users \
+    DIRECTORY_DATA_FILE=$STATE/directory.ldif
+
+password() { grep "^CORP:${1#CORP\\}:" "$NTLM_USER_FILE" | cut -d: -f3; }
+
+# The Linux accounts named like the Windows ones, so that Mono and NTLM see them.
+ensure_accounts() {
+    for account in "$SERVICE_ACCOUNT" "$INSTALLER_ACCOUNT"; do
+        id "$account" >/dev/null 2>&1 || useradd --badname -M -d /nonexistent -s /usr/sbin/nologin "$account"
+    done
+}
+
+prepare_state() {
+    [ -f "$STATE/directory.ldif" ] && return
+    mkdir -p "$STATE"/{site/bin/x64,site/bin/x86,site/log,wwwroot,mail,sql,registry/LocalMachine/software/microsoft/asp.net/2.0.50727.0}
+    sed "s#\$STATE#$STATE#g" "$ROOT/stubs/data/directory.ldif" > "$STATE/directory.ldif"
+    cp "$BIN/libAlvozaNativeUtils.so" "$STATE/site/bin/x64/AlvozaNativeUtils.dll"
+    cp "$BIN/libAlvozaNativeUtils.so" "$STATE/site/bin/x86/AlvozaNativeUtils.dll"
+    # Where ASP.NET 2.0 is installed: the folder of the aspnet_regiis stand-in.
+    printf '<values>\n<value name="Path"\ntype="string">%s</value>\n</values>\n' "$BIN" \
+        > "$STATE/registry/LocalMachine/software/microsoft/asp.net/2.0.50727.0/values.xml"
+    chmod -R a+rwX "$STATE"
+}
+
+listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
+
+start_servers() {
+    if ! listening "$SQL_PORT"; then
+        nohup dotnet "$ROOT/build/SqlServer/SqlServer.dll" --port "$SQL_PORT" --data "$STATE/sql" \
+            --admin "$INSTALLER_ACCOUNT" > "$STATE/sqlserver.log" 2>&1 &
+    fi
+    if ! listening 25; then
+        nohup mono "$BIN/Smtp.exe" "$STATE/mail" 25 > "$STATE/smtp.log" 2>&1 &
+    fi
+    for _ in $(seq 50); do listening "$SQL_PORT" && listening 25 && return; sleep 0.2; done
+    echo "The stand-in servers did not start; see $STATE/*.log" >&2
+    exit 1
+}
+
+as_account() {
+    local account=$1; shift
+    runuser -u "$account" -- env MONO_IOMAP="$MONO_IOMAP" MONO_REGISTRY_PATH="$MONO_REGISTRY_PATH" \
+        NTLM_USER_FILE="$NTLM_USER_FILE" DIRECTORY_DATA_FILE="$DIRECTORY_DATA_FILE" "$@"
+}
+
+installers() {
+    local db=localhost
+    [ "$SQL_PORT" = 1433 ] || db="localhost,$SQL_PORT"
+    as_account "$INSTALLER_ACCOUNT" mono "$BIN/InstallUtil.exe" "$@" /SITE=/LM/W3SVC/1 /VDIR=GMP \
+        "/SA=$SERVICE_ACCOUNT" "/PW=$(password "$SERVICE_ACCOUNT")" "/DB=$db" "$BIN/$INSTALLER"
+}
+
+command=${1:-}
+[ -n "$command" ] || { sed -n '2,6p' "$0"; exit 2; }
+shift
+ensure_accounts
+prepare_state
+start_servers
+case "$command" in
+    install)
+        INSTALLER=BaseSetupCustomAction.dll installers
+        INSTALLER=GMDBSetup.dll installers ;;
+    uninstall)
+        INSTALLER=BaseSetupCustomAction.dll installers /u
+        INSTALLER=GMDBSetup.dll installers /u ;;
+    example)
+        [ -f "$STATE/sql/GMDB.db" ] || "$0" install
+        as_account "$SERVICE_ACCOUNT" mono "$BIN/Example.exe" "$@" ;;
+    DumpDB|AddGroupsToGMP|ChangeOutlookSetting|ManageErrorLog)
+        [ -f "$STATE/sql/GMDB.db" ] || "$0" install
+        as_account "$SERVICE_ACCOUNT" mono "$BIN/$command.exe" "$@" ;;
+    *)
+        echo "Unknown program: $command" >&2; exit 2 ;;
+esac
