@@ -15,6 +15,8 @@ export MONO_IOMAP=all MONO_REGISTRY_PATH=$STATE/registry NTLM_USER_FILE=$ROOT/st
     DIRECTORY_DATA_FILE=$STATE/directory.ldif
 
 password() { grep "^CORP:${1#CORP\\}:" "$NTLM_USER_FILE" | cut -d: -f3; }
+# NTLM (gss-ntlmssp) logs a client in as the first account of its file: one file per account.
+ntlm_file() { echo "$STATE/ntlm_${1#CORP\\}"; }
 
 # The Linux accounts named like the Windows ones, so that Mono and NTLM see them.
 ensure_accounts() {
@@ -29,9 +31,14 @@ prepare_state() {
     sed "s#\$STATE#$STATE#g" "$ROOT/stubs/data/directory.ldif" > "$STATE/directory.ldif"
     cp "$BIN/libAlvozaNativeUtils.so" "$STATE/site/bin/x64/AlvozaNativeUtils.dll"
     cp "$BIN/libAlvozaNativeUtils.so" "$STATE/site/bin/x86/AlvozaNativeUtils.dll"
-    # Where ASP.NET 2.0 is installed: the folder of the aspnet_regiis stand-in.
-    printf '<values>\n<value name="Path"\ntype="string">%s</value>\n</values>\n' "$BIN" \
+    # Where ASP.NET 2.0 is installed: the folder of the aspnet_regiis stand-in. The code appends
+    # "\aspnet_regiis.exe"; the trailing "/." keeps Mono's folder of the program at $BIN.
+    printf '<values>\n<value name="Path"\ntype="string">%s/.</value>\n</values>\n' "$BIN" \
         > "$STATE/registry/LocalMachine/software/microsoft/asp.net/2.0.50727.0/values.xml"
+    for account in "$SERVICE_ACCOUNT" "$INSTALLER_ACCOUNT"; do
+        { grep "^CORP:${account#CORP\\}:" "$NTLM_USER_FILE"; grep -v "^CORP:${account#CORP\\}:" "$NTLM_USER_FILE"; } \
+            > "$(ntlm_file "$account")"
+    done
     chmod -R a+rwX "$STATE"
 }
 
@@ -40,7 +47,7 @@ listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 start_servers() {
     if ! listening "$SQL_PORT"; then
         nohup dotnet "$ROOT/build/SqlServer/SqlServer.dll" --port "$SQL_PORT" --data "$STATE/sql" \
-            --admin "$INSTALLER_ACCOUNT" > "$STATE/sqlserver.log" 2>&1 &
+            --admin "$INSTALLER_ACCOUNT" ${GMP_SQL_ADMIN:+--admin "$GMP_SQL_ADMIN"} > "$STATE/sqlserver.log" 2>&1 &
     fi
     if ! listening 25; then
         nohup mono "$BIN/Smtp.exe" "$STATE/mail" 25 > "$STATE/smtp.log" 2>&1 &
@@ -53,7 +60,7 @@ start_servers() {
 as_account() {
     local account=$1; shift
     runuser -u "$account" -- env MONO_IOMAP="$MONO_IOMAP" MONO_REGISTRY_PATH="$MONO_REGISTRY_PATH" \
-        NTLM_USER_FILE="$NTLM_USER_FILE" DIRECTORY_DATA_FILE="$DIRECTORY_DATA_FILE" "$@"
+        NTLM_USER_FILE="$(ntlm_file "$account")" DIRECTORY_DATA_FILE="$DIRECTORY_DATA_FILE" "$@"
 }
 
 installers() {

@@ -213,7 +213,7 @@ namespace System.DirectoryServices
         public void CommitChanges()
         {
             Bind();
-            Store s = Store.Load();
+            Store s = Store.Load(true);
             Node target = _New ? Create(s) : Resolve(s);
             if (_Properties != null)
             {
@@ -288,7 +288,7 @@ namespace System.DirectoryServices
             string verb = methodName.ToLowerInvariant();
             if (Kind == Provider.WinNT && (verb == "ismember" || verb == "add"))
             {
-                Store s = Store.Load();
+                Store s = Store.Load(true);
                 Node group = Resolve(s);
                 string sid = MemberSid(s, (string)args[0]);
                 List<string> members = group.Get("member");
@@ -319,7 +319,7 @@ namespace System.DirectoryServices
                     case "create":
                         return new DirectoryEntry(this, n.Key + "/" + (string)args[1], (string)args[0]);
                     case "delete":
-                        Store s = Store.Load();
+                        Store s = Store.Load(true);
                         Node child = s.Find(n.Key + "/" + (string)args[1]);
                         if (child == null || !string.Equals(child.First("KeyType"), (string)args[0], StringComparison.OrdinalIgnoreCase))
                             throw Store.Error(Store.PathNotFound);
@@ -356,7 +356,7 @@ namespace System.DirectoryServices
 
         private void SetNow(string name, string value)
         {
-            Store s = Store.Load();
+            Store s = Store.Load(true);
             Resolve(s).Set(name, new List<string> { value });
             s.Save();
             Reset();
@@ -365,7 +365,7 @@ namespace System.DirectoryServices
         // IIS 6 keeps "allowed,path,deletable,group id,description" per web service extension.
         private void EnableWebServiceExtension(string groupId)
         {
-            Store s = Store.Load();
+            Store s = Store.Load(true);
             Node n = Resolve(s);
             List<string> list = n.Get("WebSvcExtRestrictionList");
             int found = list.FindIndex(e => e.Split(',').Length > 3 && e.Split(',')[3].Equals(groupId, StringComparison.OrdinalIgnoreCase));
@@ -380,7 +380,7 @@ namespace System.DirectoryServices
         public void Rename(string newName)
         {
             Bind();
-            Store s = Store.Load();
+            Store s = Store.Load(true);
             Node n = Resolve(s);
             string newKey = Dn.Split(newName).Count > 1 ? newName : newName + "," + Dn.Parent(n.Key);
             if (s.Find(Dn.Parent(newKey)) == null)
@@ -397,7 +397,7 @@ namespace System.DirectoryServices
         public void DeleteTree()
         {
             Bind();
-            Store s = Store.Load();
+            Store s = Store.Load(true);
             s.DeleteTree(Resolve(s).Key);
             s.Save();
             Reset();

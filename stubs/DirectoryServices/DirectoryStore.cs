@@ -107,18 +107,39 @@ namespace System.DirectoryServices
         public readonly List<Node> Nodes = new List<Node>();
         private readonly List<string> _Header = new List<string>();
         private readonly string _File;
+        // Held from a Load for update until Save, so that programs writing at once (the installer
+        // and the aspnet_regiis it starts) do not lose each other's changes.
+        private FileStream _Lock;
 
         private Store(string file)
         {
             _File = file;
         }
 
-        public static Store Load()
+        public static Store Load(bool forUpdate = false)
         {
             string file = Environment.GetEnvironmentVariable("DIRECTORY_DATA_FILE");
             if (string.IsNullOrEmpty(file))
                 throw new InvalidOperationException("DIRECTORY_DATA_FILE is not set");
             Store store = new Store(file);
+            if (forUpdate)
+            {
+                store._Lock = new FileStream(file + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+                for (int tries = 0; ; tries++)
+                {
+                    try
+                    {
+                        store._Lock.Lock(0, 1);
+                        break;
+                    }
+                    catch (IOException)
+                    {
+                        if (tries == 200)
+                            throw;
+                        System.Threading.Thread.Sleep(50);
+                    }
+                }
+            }
             Node node = null;
             foreach (string raw in File.ReadAllLines(file, Encoding.UTF8))
             {
@@ -174,6 +195,11 @@ namespace System.DirectoryServices
             string temp = _File + ".tmp";
             File.WriteAllText(temp, sb.ToString(), new UTF8Encoding(false));
             File.Replace(temp, _File, null);
+            if (_Lock != null)
+            {
+                _Lock.Dispose();
+                _Lock = null;
+            }
         }
 
         public static Provider ProviderOf(string key)
