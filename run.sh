@@ -5,6 +5,8 @@
 # Run state (directory data, registry, databases, mail, site folder) lives in $GMP_STATE
 # (state/ by default), made from stubs/data when missing. Needs root (accounts, port 25).
 set -euo pipefail
+# The state is this machine's: every account writes it, as on Windows.
+umask 000
 ROOT=$(cd "$(dirname "$0")" && pwd)
 BIN=$ROOT/build/bin
 STATE=${GMP_STATE:-$ROOT/state}
@@ -47,7 +49,7 @@ listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 start_servers() {
     if ! listening "$SQL_PORT"; then
         nohup dotnet "$ROOT/build/SqlServer/SqlServer.dll" --port "$SQL_PORT" --data "$STATE/sql" \
-            --admin "$INSTALLER_ACCOUNT" ${GMP_SQL_ADMIN:+--admin "$GMP_SQL_ADMIN"} > "$STATE/sqlserver.log" 2>&1 &
+            --admin "$INSTALLER_ACCOUNT" > "$STATE/sqlserver.log" 2>&1 &
     fi
     if ! listening 25; then
         nohup mono "$BIN/Smtp.exe" "$STATE/mail" 25 > "$STATE/smtp.log" 2>&1 &

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Data.SqlClient;
 using System.IO;
+using System.Web;
+using Alvoza;
 
 namespace Tests
 {
@@ -11,6 +14,62 @@ namespace Tests
     {
         public static readonly string Bin = Path.GetDirectoryName(typeof(Env).Assembly.Location);
         public static readonly string State = Environment.GetEnvironmentVariable("GMP_STATE");
+
+        public const string ServiceAccount = "CORP\\gmpsvc";
+        public const string ServiceAccountPassword = "Gmp-Svc-1";
+
+        // The arguments Windows Installer gives the custom actions of the setup, here.
+        // Mono parses the arguments as a shell does, so the backslash is doubled.
+        public static string InstallerArguments(string assembly)
+        {
+            return "/SITE=/LM/W3SVC/1 /VDIR=GMP /SA=" + ServiceAccount.Replace("\\", "\\\\") + " /PW=" + ServiceAccountPassword +
+                " /DB=localhost," + Environment.GetEnvironmentVariable("GMP_SQL_PORT") + " \"" + Path.Combine(Bin, assembly) + "\"";
+        }
+
+        // The rows a query gives, read through the library's own connection.
+        public static List<object[]> Query(string sql)
+        {
+            List<object[]> rows = new List<object[]>();
+            GMPDBConnection conn = new GMPDBConnection("Tests");
+            using (SqlDataReader reader = new SqlCommand(sql, conn.Connection).ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    object[] row = new object[reader.FieldCount];
+                    reader.GetValues(row);
+                    rows.Add(row);
+                }
+            }
+            conn.Close();
+            return rows;
+        }
+
+        // Runs SQL as the installing administrator: NTLM logs in as the first account of the file.
+        public static void AsAdministrator(string sql)
+        {
+            string serviceFile = Environment.GetEnvironmentVariable("NTLM_USER_FILE");
+            Environment.SetEnvironmentVariable("NTLM_USER_FILE", Path.Combine(State, "ntlm_Administrator"));
+            try
+            {
+                using (SqlConnection conn = new SqlConnection("Integrated Security=SSPI;Pooling=false;database=GMDB;server=" + Config.GetDBLocation()))
+                {
+                    conn.Open();
+                    new SqlCommand(sql, conn).ExecuteNonQuery();
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("NTLM_USER_FILE", serviceFile);
+            }
+        }
+
+        // What the portal's pages give the library: the current request, outside IIS.
+        public static void WebRequest(string query)
+        {
+            AppDomain.CurrentDomain.SetData(".appVPath", "/GMP");
+            HttpContext.Current = new HttpContext(new HttpRequest("Default.aspx", "http://localhost/GMP/Default.aspx", query ?? ""),
+                new HttpResponse(new StringWriter()));
+        }
 
         public static string Run(string program, string arguments, IDictionary<string, string> environment = null)
         {

@@ -1,6 +1,23 @@
 #!/usr/bin/env bash
-# Runs the xunit tests under Mono with the environment the programs run with.
-set -euo pipefail
+# Runs the xunit tests under Mono as the service account, as the portal runs the library, on a
+# fresh test state installed by ./run.sh install, with its own SQL Server stand-in.
+set -uo pipefail
+umask 000
 cd "$(dirname "$0")/.."
-export MONO_IOMAP=all
-mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" build/bin/Tests.dll -noshadow "$@"
+export GMP_STATE=$PWD/build/teststate GMP_SQL_PORT=14330
+stop_servers() {
+    pkill -f "SqlServer.dll --port $GMP_SQL_PORT" || true
+    pkill -f "build/bin/Smtp.exe" || true
+}
+stop_servers
+sleep 0.5
+rm -rf "$GMP_STATE"
+./run.sh install > "$PWD/build/teststate-install.log" 2>&1 || { cat build/teststate-install.log; stop_servers; exit 1; }
+rm -rf build/xunit && cp -r "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net472" build/xunit
+runuser -u 'CORP\gmpsvc' -- env GMP_STATE="$GMP_STATE" GMP_SQL_PORT="$GMP_SQL_PORT" MONO_IOMAP=all \
+    MONO_REGISTRY_PATH="$GMP_STATE/registry" NTLM_USER_FILE="$GMP_STATE/ntlm_gmpsvc" \
+    DIRECTORY_DATA_FILE="$GMP_STATE/directory.ldif" \
+    mono build/xunit/xunit.console.exe build/bin/Tests.dll -noshadow -parallel none "$@"
+status=$?
+stop_servers
+exit $status
