@@ -108,7 +108,7 @@ namespace Tests
         public void AddErrorLogKeepsTheFirst2000Characters()
         {
             ErrorLog.AddErrorLog("CutTest", new string('a', 1999) + "bc");
-            List<object[]> rows = Env.Query("SELECT ErrorText FROM dbo.Errors WHERE ErrorType = 'CutTest'");
+            List<object[]> rows = Env.Query("SELECT ErrorText FROM dbo.Errors WHERE ErrorType = @p0", "CutTest");
             Assert.Equal(new string('a', 1999) + "b", (string)rows[rows.Count - 1][0]);
         }
     }

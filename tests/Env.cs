@@ -26,12 +26,18 @@ namespace Tests
                 " /DB=localhost," + Environment.GetEnvironmentVariable("GMP_SQL_PORT") + " \"" + Path.Combine(Bin, assembly) + "\"";
         }
 
-        // The rows a query gives, read through the library's own connection.
-        public static List<object[]> Query(string sql)
+        // The rows a query gives, read through the library's own connection; the values are the
+        // parameters @p0, @p1, ...
+        public static List<object[]> Query(string sql, params object[] values)
         {
             List<object[]> rows = new List<object[]>();
             GMPDBConnection conn = new GMPDBConnection("Tests");
-            using (SqlDataReader reader = new SqlCommand(sql, conn.Connection).ExecuteReader())
+            SqlCommand command = new SqlCommand(sql, conn.Connection);
+            for (int i = 0; i < values.Length; i++)
+            {
+                command.Parameters.AddWithValue("@p" + i, values[i]);
+            }
+            using (SqlDataReader reader = command.ExecuteReader())
             {
                 while (reader.Read())
                 {
@@ -69,6 +75,29 @@ namespace Tests
             AppDomain.CurrentDomain.SetData(".appVPath", "/GMP");
             HttpContext.Current = new HttpContext(new HttpRequest("Default.aspx", "http://localhost/GMP/Default.aspx", query ?? ""),
                 new HttpResponse(new StringWriter()));
+        }
+
+        // The portal's global settings page: the mail server and the Exchange version.
+        public static void ConfigureMail(string mailServer, Config.ExchangeVersion version)
+        {
+            WebRequest(null);
+            Config.SetGlobalConfig(mailServer, MembershipEditMode.OwnerNotified, CoOwnerRights.CoOwnersFullRights,
+                true, true, DeliveryReport.ToOriginator, version, false, false, null, null, true, "GMP", false, false, false);
+        }
+
+        // The messages the SMTP stand-in saved whose text holds the given words.
+        public static List<string> Mail(string words)
+        {
+            List<string> found = new List<string>();
+            foreach (string file in Directory.GetFiles(Path.Combine(State, "mail")))
+            {
+                string text = File.ReadAllText(file);
+                if (text.Contains(words))
+                {
+                    found.Add(text);
+                }
+            }
+            return found;
         }
 
         public static string Run(string program, string arguments, IDictionary<string, string> environment = null)
