@@ -213,20 +213,22 @@ namespace System.DirectoryServices
         public void CommitChanges()
         {
             Bind();
-            Store s = Store.Load(true);
-            Node target = _New ? Create(s) : Resolve(s);
-            if (_Properties != null)
+            using (Store s = Store.Load(true))
             {
-                foreach (PropertyValueCollection values in _Properties.Loaded)
-                    values.Apply(s, target, Store.ProviderOf(target.Key) == Provider.Ldap);
+                Node target = _New ? Create(s) : Resolve(s);
+                if (_Properties != null)
+                {
+                    foreach (PropertyValueCollection values in _Properties.Loaded)
+                        values.Apply(s, target, Store.ProviderOf(target.Key) == Provider.Ldap);
+                }
+                if (_Security != null && _Security.Dirty)
+                    target.Set("nTSecurityDescriptor", new List<string> { _Security.Text });
+                CheckAccountName(s, target);
+                s.Save();
+                _New = false;
+                _Path = Prefix + target.Key;
+                Reset();
             }
-            if (_Security != null && _Security.Dirty)
-                target.Set("nTSecurityDescriptor", new List<string> { _Security.Text });
-            CheckAccountName(s, target);
-            s.Save();
-            _New = false;
-            _Path = Prefix + target.Key;
-            Reset();
         }
 
         private static void CheckAccountName(Store s, Node n)
@@ -288,22 +290,24 @@ namespace System.DirectoryServices
             string verb = methodName.ToLowerInvariant();
             if (Kind == Provider.WinNT && (verb == "ismember" || verb == "add"))
             {
-                Store s = Store.Load(true);
-                Node group = Resolve(s);
-                string sid = MemberSid(s, (string)args[0]);
-                List<string> members = group.Get("member");
-                bool isMember = sid != null && members.Exists(m => m.Equals(sid, StringComparison.OrdinalIgnoreCase));
-                if (verb == "ismember")
-                    return isMember;
-                if (sid == null)
-                    throw Store.Error(Store.NoneMapped);
-                if (isMember)
-                    throw Store.Error(Store.MemberInAlias);
-                members.Add(sid);
-                group.Set("member", members);
-                s.Save();
-                Reset();
-                return null;
+                using (Store s = Store.Load(true))
+                {
+                    Node group = Resolve(s);
+                    string sid = MemberSid(s, (string)args[0]);
+                    List<string> members = group.Get("member");
+                    bool isMember = sid != null && members.Exists(m => m.Equals(sid, StringComparison.OrdinalIgnoreCase));
+                    if (verb == "ismember")
+                        return isMember;
+                    if (sid == null)
+                        throw Store.Error(Store.NoneMapped);
+                    if (isMember)
+                        throw Store.Error(Store.MemberInAlias);
+                    members.Add(sid);
+                    group.Set("member", members);
+                    s.Save();
+                    Reset();
+                    return null;
+                }
             }
             if (Kind == Provider.WinNT && verb == "members")
             {
@@ -319,13 +323,15 @@ namespace System.DirectoryServices
                     case "create":
                         return new DirectoryEntry(this, n.Key + "/" + (string)args[1], (string)args[0]);
                     case "delete":
-                        Store s = Store.Load(true);
-                        Node child = s.Find(n.Key + "/" + (string)args[1]);
-                        if (child == null || !string.Equals(child.First("KeyType"), (string)args[0], StringComparison.OrdinalIgnoreCase))
-                            throw Store.Error(Store.PathNotFound);
-                        s.DeleteTree(child.Key);
-                        s.Save();
-                        return null;
+                        using (Store s = Store.Load(true))
+                        {
+                            Node child = s.Find(n.Key + "/" + (string)args[1]);
+                            if (child == null || !string.Equals(child.First("KeyType"), (string)args[0], StringComparison.OrdinalIgnoreCase))
+                                throw Store.Error(Store.PathNotFound);
+                            s.DeleteTree(child.Key);
+                            s.Save();
+                            return null;
+                        }
                     case "put":
                         Properties[(string)args[0]].Value = args[1];
                         return null;
@@ -356,51 +362,59 @@ namespace System.DirectoryServices
 
         private void SetNow(string name, string value)
         {
-            Store s = Store.Load(true);
-            Resolve(s).Set(name, new List<string> { value });
-            s.Save();
-            Reset();
+            using (Store s = Store.Load(true))
+            {
+                Resolve(s).Set(name, new List<string> { value });
+                s.Save();
+                Reset();
+            }
         }
 
         // IIS 6 keeps "allowed,path,deletable,group id,description" per web service extension.
         private void EnableWebServiceExtension(string groupId)
         {
-            Store s = Store.Load(true);
-            Node n = Resolve(s);
-            List<string> list = n.Get("WebSvcExtRestrictionList");
-            int found = list.FindIndex(e => e.Split(',').Length > 3 && e.Split(',')[3].Equals(groupId, StringComparison.OrdinalIgnoreCase));
-            if (found < 0)
-                throw Store.Error(Store.NotFound);
-            list[found] = "1" + list[found].Substring(list[found].IndexOf(','));
-            n.Set("WebSvcExtRestrictionList", list);
-            s.Save();
-            Reset();
+            using (Store s = Store.Load(true))
+            {
+                Node n = Resolve(s);
+                List<string> list = n.Get("WebSvcExtRestrictionList");
+                int found = list.FindIndex(e => e.Split(',').Length > 3 && e.Split(',')[3].Equals(groupId, StringComparison.OrdinalIgnoreCase));
+                if (found < 0)
+                    throw Store.Error(Store.NotFound);
+                list[found] = "1" + list[found].Substring(list[found].IndexOf(','));
+                n.Set("WebSvcExtRestrictionList", list);
+                s.Save();
+                Reset();
+            }
         }
 
         public void Rename(string newName)
         {
             Bind();
-            Store s = Store.Load(true);
-            Node n = Resolve(s);
-            string newKey = Dn.Split(newName).Count > 1 ? newName : newName + "," + Dn.Parent(n.Key);
-            if (s.Find(Dn.Parent(newKey)) == null)
-                throw Store.Error(Store.NoSuchObject);
-            Node clash = s.Find(newKey);
-            if (clash != null && clash != n)
-                throw Store.Error(Store.AlreadyExists);
-            s.Rename(n.Key, newKey);
-            s.Save();
-            _Path = Prefix + n.Key;
-            Reset();
+            using (Store s = Store.Load(true))
+            {
+                Node n = Resolve(s);
+                string newKey = Dn.Split(newName).Count > 1 ? newName : newName + "," + Dn.Parent(n.Key);
+                if (s.Find(Dn.Parent(newKey)) == null)
+                    throw Store.Error(Store.NoSuchObject);
+                Node clash = s.Find(newKey);
+                if (clash != null && clash != n)
+                    throw Store.Error(Store.AlreadyExists);
+                s.Rename(n.Key, newKey);
+                s.Save();
+                _Path = Prefix + n.Key;
+                Reset();
+            }
         }
 
         public void DeleteTree()
         {
             Bind();
-            Store s = Store.Load(true);
-            s.DeleteTree(Resolve(s).Key);
-            s.Save();
-            Reset();
+            using (Store s = Store.Load(true))
+            {
+                s.DeleteTree(Resolve(s).Key);
+                s.Save();
+                Reset();
+            }
         }
 
         public void Close()

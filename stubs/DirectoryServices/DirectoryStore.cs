@@ -55,7 +55,7 @@ namespace System.DirectoryServices
 
     internal enum Provider { Ldap, WinNT, Iis }
 
-    internal sealed class Store
+    internal sealed class Store : IDisposable
     {
         public const int ServerDown = unchecked((int)0x8007203A);
         public const int NoSuchObject = unchecked((int)0x80072030);
@@ -107,7 +107,7 @@ namespace System.DirectoryServices
         public readonly List<Node> Nodes = new List<Node>();
         private readonly List<string> _Header = new List<string>();
         private readonly string _File;
-        // Held from a Load for update until Save, so that programs writing at once (the installer
+        // Held from a Load for update until Dispose, so that programs writing at once (the installer
         // and the aspnet_regiis it starts) do not lose each other's changes.
         private FileStream _Lock;
 
@@ -195,6 +195,10 @@ namespace System.DirectoryServices
             string temp = _File + ".tmp";
             File.WriteAllText(temp, sb.ToString(), new UTF8Encoding(false));
             File.Replace(temp, _File, null);
+        }
+
+        public void Dispose()
+        {
             if (_Lock != null)
             {
                 _Lock.Dispose();
