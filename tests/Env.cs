@@ -85,6 +85,45 @@ namespace Tests
                 true, true, DeliveryReport.ToOriginator, version, false, false, null, null, true, "GMP", false, false, false);
         }
 
+        public const string DLOU = "Distribution Lists";
+        public const string SGOU = "Security Groups";
+
+        // The portal's domain page: CORP as the other tests expect it.
+        public static int ConfigureDomain(string dlPrefix = null, bool emailSameAsName = false, int minName = 3)
+        {
+            return Utilities.SaveDomainInfo(!Config.IsConfiguredDomain("CORP"), "CORP", DLOU, "10",
+                GroupType.DLUniversal, dlPrefix, SGOU, "10", GroupType.SGGlobal, null, false, emailSameAsName,
+                minName, "corp.example.com", 0);
+        }
+
+        // A new group as the portal's create page starts it: no GroupName in the query.
+        public static Group NewGroup(string user, bool distributionList)
+        {
+            WebRequest("");
+            return Utilities.GetCurrentGroup(HttpContext.Current.Request, HttpContext.Current.Response,
+                new UserObject(user), distributionList, false);
+        }
+
+        // The page of an existing group, as the given user sees it.
+        public static Group OpenGroup(string accountName, string user)
+        {
+            WebRequest("GroupName=" + HttpUtility.UrlEncode(accountName));
+            return Utilities.GetCurrentGroup(HttpContext.Current.Request, HttpContext.Current.Response,
+                new UserObject(user), false, true);
+        }
+
+        public static string Dn(string cn, string ou)
+        {
+            return "CN=" + cn + ",OU=" + ou + ",DC=corp,DC=example,DC=com";
+        }
+
+        // The log entries of a group, newest last.
+        public static List<object[]> Logs(string groupSid, LogEntryActionType type)
+        {
+            return Query("SELECT LogId, MemberSid, RequestorSid, Information FROM dbo.Logs WHERE GroupSid = @p0 AND ActionType = @p1",
+                groupSid, (int)type);
+        }
+
         // The messages the SMTP stand-in saved whose text holds the given words.
         public static List<string> Mail(string words)
         {

@@ -1235,8 +1235,10 @@ namespace Alvoza
 					this._OldName = null;
 					this._fNameDirty = false;
 					SaveDcCacheEntry(false);
-					// InitEntry re-reads the name, DN, SID and entry from the directory.
+					// InitEntry re-reads the name, DN, SID and entry from the directory, and the
+					// delivery report too, which is kept to be saved below.
 					// GetFreshEntry then binds to the renamed DN instead of the old one.
+					DeliveryReport deliveryReport = _DeliveryReport;
 					InitEntry(_Name, _Domain, this._User);
 
 					// Get a fresh copy of the entry once we've renamed it
@@ -1255,6 +1257,7 @@ namespace Alvoza
 					// sAMAccountName commit may have changed what InitEntry finds.
 					SaveDcCacheEntry(false);
 					InitEntry(_Name, _Domain, this._User);
+					_DeliveryReport = deliveryReport;
 
 					// Get a fresh copy of the entry once we've renamed it
 					// We can't reuse the old one we got from being enrolled in a group.
