@@ -112,6 +112,31 @@ namespace Tests
                 new UserObject(user), false, true);
         }
 
+        // A distribution list made through the portal by its owner, with an address.
+        public static Group CreateList(string owner, string name)
+        {
+            Group group = NewGroup(owner, true);
+            group.Name = name;
+            group.EmailEnabled = true;
+            group.EmailSuffix = "@corp.example.com";
+            group.Email = name.Replace(" ", "-").ToLowerInvariant();
+            int messageId;
+            if (!group.Save(HttpContext.Current.Response, out messageId))
+            {
+                throw new InvalidOperationException("Not created: " + messageId);
+            }
+            return group;
+        }
+
+        // The owner changes the group's edit mode, as on the group's settings page.
+        public static void SetEditMode(string accountName, string owner, MembershipEditMode mode)
+        {
+            Group group = OpenGroup(accountName, owner);
+            group.EditMode = mode;
+            int messageId;
+            group.Save(HttpContext.Current.Response, out messageId);
+        }
+
         public static string Dn(string cn, string ou)
         {
             return "CN=" + cn + ",OU=" + ou + ",DC=corp,DC=example,DC=com";
