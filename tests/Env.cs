@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Data.SqlClient;
+using System.DirectoryServices;
 using System.IO;
 using System.Web;
 using Alvoza;
@@ -135,6 +136,11 @@ namespace Tests
             group.EditMode = mode;
             int messageId;
             group.Save(HttpContext.Current.Response, out messageId);
+        }
+
+        public static PropertyValueCollection Members(string cn, string ou)
+        {
+            return new DirectoryEntry("LDAP://" + Dn(cn, ou)).Properties["member"];
         }
 
         public static string Dn(string cn, string ou)

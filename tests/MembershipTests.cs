@@ -15,11 +15,6 @@ namespace Tests
             Env.ConfigureDomain();
         }
 
-        static PropertyValueCollection Members(string name)
-        {
-            return new DirectoryEntry("LDAP://" + Env.Dn(name, Env.DLOU)).Properties["member"];
-        }
-
         [Fact]
         public void MembersComeAndGoAsTheEditModeAllows()
         {
@@ -35,13 +30,13 @@ namespace Tests
             Assert.Equal("/GMP/GroupManager/JoinConfirm.aspx?GroupName=CORP/Mode Test List&Ret=~/MyGroups.aspx", HttpContext.Current.Response.RedirectLocation);
             group.RemoveMember(HttpContext.Current.Request, HttpContext.Current.Response, "bwong", "CORP", "user");
             Assert.Equal("/GMP/GroupManager/RemoveConfirm.aspx?GroupName=CORP/Mode Test List", HttpContext.Current.Response.RedirectLocation);
-            Assert.False(Members("Mode Test List").Contains(Env.Dn("John Doe", "Staff")));
+            Assert.False(Env.Members("Mode Test List", Env.DLOU).Contains(Env.Dn("John Doe", "Staff")));
 
             // Self service: anyone adds; the member is mailed, the owners are not.
             Env.SetEditMode(list, "CORP\\bwong", MembershipEditMode.SelfService);
             group = Env.OpenGroup(list, "CORP\\jdoe");
             Assert.Equal((int)MessageId.MemberAdded, group.AddMember(HttpContext.Current.Request, HttpContext.Current.Response, "~/", "jdoe", "CORP", "user", null));
-            Assert.True(Members("Mode Test List").Contains(Env.Dn("John Doe", "Staff")));
+            Assert.True(Env.Members("Mode Test List", Env.DLOU).Contains(Env.Dn("John Doe", "Staff")));
             Assert.Single(Env.Mail("Subject: You have been added to group - " + list));
             Assert.Empty(Env.Mail("Subject: Member added to group - " + list));
 
@@ -57,7 +52,7 @@ namespace Tests
             Env.SetEditMode(list, "CORP\\bwong", MembershipEditMode.OwnerApprovalRequired);
             group = Env.OpenGroup(list, "CORP\\bwong");
             Assert.Equal((int)MessageId.MemberRemoved, group.RemoveMember(HttpContext.Current.Request, HttpContext.Current.Response, "cdiaz", "CORP", "user"));
-            Assert.False(Members("Mode Test List").Contains(Env.Dn("Carol Diaz", "Staff")));
+            Assert.False(Env.Members("Mode Test List", Env.DLOU).Contains(Env.Dn("Carol Diaz", "Staff")));
             Assert.Single(Env.Mail("Subject: You have been removed from group - " + list));
             Assert.Single(Env.Mail("Subject: Member, CORP\\Carol Diaz, removed from group, " + list));
             Assert.Single(Env.Logs(key, LogEntryActionType.RemoveMember));
@@ -74,15 +69,15 @@ namespace Tests
 
             NameValueCollection toAdd = new NameValueCollection { { "CORP\\jsmith", "user" }, { contact, "contact" }, { gone, "contact" } };
             Assert.Equal((int)MessageId.SomeMembersNotAdded, group.AddMembers(HttpContext.Current.Request, HttpContext.Current.Response, "~/", toAdd));
-            Assert.True(Members("Bulk Test List").Contains(Env.Dn("Smith\\, John", "Staff")));
-            Assert.True(Members("Bulk Test List").Contains(contact));
+            Assert.True(Env.Members("Bulk Test List", Env.DLOU).Contains(Env.Dn("Smith\\, John", "Staff")));
+            Assert.True(Env.Members("Bulk Test List", Env.DLOU).Contains(contact));
             string summary = (string)Env.Logs(key, LogEntryActionType.AddMultipleMembers)[0][3];
             Assert.Contains("The following members were not able to be added to the group:\nContact : " + gone, summary);
             Assert.Single(Env.Mail("Subject: Members were added to CORP\\Bulk Test List."));
 
             StringCollection toRemove = new StringCollection { "CORP\\jsmith", "\\\\c\\\\" + contact, "\\\\c\\\\" + gone };
             Assert.Equal((int)MessageId.SomeMembersNotRemoved, group.RemoveMembers(HttpContext.Current.Request, HttpContext.Current.Response, toRemove));
-            Assert.False(Members("Bulk Test List").Contains(contact));
+            Assert.False(Env.Members("Bulk Test List", Env.DLOU).Contains(contact));
             Assert.Contains("The following members were not able to be removed from the group:\nContact - " + gone,
                 (string)Env.Logs(key, LogEntryActionType.RemoveMultipleMembers)[0][3]);
 
@@ -92,7 +87,7 @@ namespace Tests
 
             group = Env.OpenGroup("CORP\\Bulk Test List", "CORP\\bwong");
             group.AddMembersOfAnotherGroup(HttpContext.Current.Request, HttpContext.Current.Response, "Engineering", "CORP");
-            Assert.True(Members("Bulk Test List").Contains(Env.Dn("John Doe", "Staff")));
+            Assert.True(Env.Members("Bulk Test List", Env.DLOU).Contains(Env.Dn("John Doe", "Staff")));
             // The owner is a member already.
             Assert.Contains("The following members were added to the group:\nJohn Doe\n\n\nThe following members were not able to be added to the group:\nBob Wong\n",
                 (string)Env.Logs(key, LogEntryActionType.AddMembersFromAnotherGroup)[0][3]);

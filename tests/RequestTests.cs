@@ -1,4 +1,3 @@
-using System.DirectoryServices;
 using System.Web;
 using Alvoza;
 using Xunit;
@@ -8,11 +7,6 @@ namespace Tests
     // Job 5: requests to join and to leave, approved or denied by the owner.
     public class RequestTests
     {
-        static PropertyValueCollection Members()
-        {
-            return new DirectoryEntry("LDAP://" + Env.Dn("Request Test List", Env.DLOU)).Properties["member"];
-        }
-
         [Fact]
         public void RequestsAreRecordedThenApprovedOrDenied()
         {
@@ -36,7 +30,7 @@ namespace Tests
 
             Env.WebRequest(null);
             Assert.Equal((int)MessageId.MemberAdded, Utilities.ApproveRequest(HttpContext.Current.Request, joinId, RequestType.Join, "CORP\\bwong"));
-            Assert.True(Members().Contains(Env.Dn("John Doe", "Staff")));
+            Assert.True(Env.Members("Request Test List", Env.DLOU).Contains(Env.Dn("John Doe", "Staff")));
             Assert.Contains("X-Envelope-To: jdoe@corp.example.com", Assert.Single(Env.Mail("Subject: Request to join group - " + list + " approved.")));
             Assert.Single(Env.Mail("Subject: Join request approved for group - " + list));
             Assert.Single(Env.Logs(key, LogEntryActionType.AddMember));
@@ -57,7 +51,7 @@ namespace Tests
             leaveId = (long)Env.Query("SELECT RequestId FROM dbo.Requests WHERE GroupSid = @p0", key)[0][0];
             Env.WebRequest(null);
             Assert.Equal((int)MessageId.MemberRemoved, Utilities.ApproveRequest(HttpContext.Current.Request, leaveId, RequestType.Remove, "CORP\\bwong"));
-            Assert.False(Members().Contains(Env.Dn("John Doe", "Staff")));
+            Assert.False(Env.Members("Request Test List", Env.DLOU).Contains(Env.Dn("John Doe", "Staff")));
             Assert.Single(Env.Logs(key, LogEntryActionType.RemoveMember));
         }
     }

@@ -13,6 +13,10 @@ stop_servers
 sleep 0.5
 rm -rf "$GMP_STATE"
 ./run.sh install > "$PWD/build/teststate-install.log" 2>&1 || { cat build/teststate-install.log; stop_servers; exit 1; }
+# Users of the seed that the tests act as through a Windows identity.
+for account in 'CORP\aadmin' 'CORP\jdoe'; do
+    id "$account" >/dev/null 2>&1 || useradd --badname -M -d /nonexistent -s /usr/sbin/nologin "$account"
+done
 rm -rf build/xunit && cp -r "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net472" build/xunit
 runuser -u 'CORP\gmpsvc' -- env GMP_STATE="$GMP_STATE" GMP_SQL_PORT="$GMP_SQL_PORT" MONO_IOMAP=all \
     MONO_REGISTRY_PATH="$GMP_STATE/registry" NTLM_USER_FILE="$GMP_STATE/ntlm_gmpsvc" \
