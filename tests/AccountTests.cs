@@ -1,0 +1,91 @@
+using System;
+using System.Security.Principal;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using Alvoza;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Tests
+{
+    // Jobs 10 to 12: accounts and roles, the evaluation period, and the page helpers.
+    public class AccountTests
+    {
+        const string Domain = "S-1-5-21-1004336348-1177238915-682003330-";
+
+        [Fact]
+        public void AdministratorsRolesAndGroupsOfAUserAreFound()
+        {
+            Assert.True(Utilities.IsUserAppAdmin(new GenericIdentity("CORP\\aadmin")));
+            Assert.False(Utilities.IsUserAppAdmin(new GenericIdentity("CORP\\jdoe")));
+
+            Assert.Equal("user = CORP\\asmith\nRole 0 - GMPManageDLs\nRole 1 - GMPDLMembers\nRole 2 - GMPManageSGs\nRole 3 - GMPSGMembers\nRole 4 - GMPGroupAdmins", Roles("CORP\\asmith"));
+            // aadmin is in Domain Admins, a member of GMPAdmins.
+            Assert.StartsWith("user = CORP\\aadmin\nRole 0 - GMPAdmins\n", Roles("CORP\\aadmin"));
+
+            // jdoe himself, Engineering, Managers through it, Domain Users as primary group, and
+            // the domain local Finance group that holds Managers.
+            UserObject user = new UserObject("CORP\\jdoe");
+            Assert.Equal(new[] { Domain + "1110", Domain + "1130", Domain + "1131", Domain + "513" }, Sorted(user.GetTokenGroupsGlobalAndUniversal()));
+            Assert.True(user.GetExpandedSIDs("CORP").Contains(Domain + "1132"));
+            Assert.False(user.GetExpandedSIDs("CORP").Contains(Domain + "1120"));
+        }
+
+        static string Roles(string user)
+        {
+            Utilities.ShowRolesForUserInErrorLog(user);
+            return (string)Env.Query("SELECT ErrorText FROM dbo.Errors WHERE ErrorType = 'ShowRolesForUserInErrorLog' AND ErrorText LIKE @p0", "user = " + user + "\n%")[0][0];
+        }
+
+        static string[] Sorted(System.Collections.Specialized.StringCollection sids)
+        {
+            string[] result = new string[sids.Count];
+            sids.CopyTo(result, 0);
+            Array.Sort(result, StringComparer.Ordinal);
+            return result;
+        }
+
+        [Fact]
+        public void ExtraLoggingAndTheEvaluationPeriodFollowTheRegistry()
+        {
+            RegistryKey gmp = Registry.LocalMachine.OpenSubKey(@"Software\Alvoza\GMP", true);
+            Assert.False(Utilities.CheckIfWeShouldLog("CORP\\jdoe"));
+            gmp.SetValue("LogFilter", "CORP\\JDoe");
+            Assert.True(Utilities.CheckIfWeShouldLog("corp\\jdoe"));
+            Assert.False(Utilities.CheckIfWeShouldLog("CORP\\asmith"));
+            gmp.DeleteValue("LogFilter");
+
+            // The site installer wrote INSTALL just now.
+            string installed = (string)gmp.GetValue("INSTALL");
+            Assert.False(Utilities.IsEvaluationOver());
+            try
+            {
+                gmp.SetValue("INSTALL", DateTime.UtcNow.AddDays(-89).ToString());
+                Assert.False(Utilities.IsEvaluationOver());
+                gmp.SetValue("INSTALL", DateTime.UtcNow.AddDays(-91).ToString());
+                Assert.True(Utilities.IsEvaluationOver());
+            }
+            finally
+            {
+                gmp.SetValue("INSTALL", installed);
+            }
+        }
+
+        [Fact]
+        public void PageHelpersRegisterTheFocusScriptAndTheDefaultButton()
+        {
+            Page page = new Page();
+            TextBox name = new TextBox { ID = "GroupName" };
+            Button save = new Button { ID = "Save" };
+            page.Controls.Add(name);
+            page.Controls.Add(save);
+
+            Utilities.SetFocusToControl(page, "FocusOnName", name);
+            Assert.True(page.ClientScript.IsClientScriptBlockRegistered(page.GetType(), "FocusOnName"));
+            Assert.False(page.ClientScript.IsClientScriptBlockRegistered(page.GetType(), "FocusOnOther"));
+
+            Utilities.TextboxSetDefaultButton(page, name, save);
+            Assert.Contains("document.getElementById('Save').click();return false;", name.Attributes["onkeydown"]);
+        }
+    }
+}
