@@ -83,8 +83,10 @@ case "$command" in
         INSTALLER=BaseSetupCustomAction.dll installers
         INSTALLER=GMDBSetup.dll installers ;;
     uninstall)
-        INSTALLER=BaseSetupCustomAction.dll installers /u
-        INSTALLER=GMDBSetup.dll installers /u ;;
+        # In the reverse order: the database's uninstall finds the site through the registry
+        # key that the site's uninstall removes.
+        INSTALLER=GMDBSetup.dll installers /u
+        INSTALLER=BaseSetupCustomAction.dll installers /u ;;
     example)
         [ -f "$STATE/sql/GMDB.db" ] || "$0" install
         as_account "$SERVICE_ACCOUNT" mono "$BIN/Example.exe" "$@" ;;
