@@ -21,7 +21,11 @@ rm -rf build/xunit && cp -r "$HOME/.nuget/packages/xunit.runner.console/2.9.3/to
 runuser -u 'CORP\gmpsvc' -- env GMP_STATE="$GMP_STATE" GMP_SQL_PORT="$GMP_SQL_PORT" MONO_IOMAP=all \
     MONO_REGISTRY_PATH="$GMP_STATE/registry" NTLM_USER_FILE="$GMP_STATE/ntlm_gmpsvc" \
     DIRECTORY_DATA_FILE="$GMP_STATE/directory.ldif" \
-    mono build/xunit/xunit.console.exe build/bin/Tests.dll -noshadow -parallel none "$@"
-status=$?
+    mono build/xunit/xunit.console.exe build/bin/Tests.dll -noshadow -parallel none "$@" | tee build/test-output.txt
+status=${PIPESTATUS[0]}
+sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' build/test-output.txt |
+    while read -r total errors failed skipped; do
+        echo "tests: $((total - errors - failed - skipped)) passed, $((errors + failed)) failed, $skipped skipped"
+    done
 stop_servers
 exit $status
