@@ -47,25 +47,13 @@ SETUP_API DWORD WINAPI GetDomainName(LPWSTR lpDomain, INT *pcchDomain)
     return dwError;
 }
 
-/* The DNS name of a domain given by its flat name; *pcchDomain: its length out. The callers
-   pass the flat name as a character array without a terminating null, so it ends at the first
-   character that cannot be part of a domain name. */
+/* The DNS name of a domain given by its flat name; *pcchDomain: its length out. */
 SETUP_API DWORD WINAPI GetDNSDomainName(LPCWSTR lpFlatDomainName, LPWSTR lpDomain, INT *pcchDomain)
 {
-    WCHAR szFlat[MAX_DOMAIN_CCH];
     PDOMAIN_CONTROLLER_INFOW pInfo = NULL;
     DWORD dwError;
-    int i;
 
-    for (i = 0; i < MAX_DOMAIN_CCH - 1; i++) {
-        WCHAR c = lpFlatDomainName[i];
-        if (!((c >= L'a' && c <= L'z') || (c >= L'A' && c <= L'Z') || (c >= L'0' && c <= L'9')
-                || c == L'-' || c == L'.' || c == L'_'))
-            break;
-        szFlat[i] = c;
-    }
-    szFlat[i] = 0;
-    dwError = DsGetDcNameW(NULL, szFlat, NULL, NULL, DS_RETURN_DNS_NAME, &pInfo);
+    dwError = DsGetDcNameW(NULL, lpFlatDomainName, NULL, NULL, DS_RETURN_DNS_NAME, &pInfo);
     if (dwError == ERROR_SUCCESS) {
         dwError = CopyName(pInfo->DomainName, lpDomain, MAX_DOMAIN_CCH, pcchDomain);
         NetApiBufferFree(pInfo);

@@ -32,31 +32,13 @@ static DWORD CopyName(LPCWSTR pszName, LPWSTR pszOut, int cchOut, INT *pcchOut)
     return ERROR_SUCCESS;
 }
 
-/* The C# callers pass the domain name as a character array without a terminating null, so the
-   name ends at the first character that cannot be part of a NetBIOS or DNS domain name. */
-static void ReadDomainArgument(LPCWSTR pszIn, WCHAR szOut[MAX_DOMAIN_CCH])
-{
-    int i;
-
-    for (i = 0; i < MAX_DOMAIN_CCH - 1; i++) {
-        WCHAR c = pszIn[i];
-        if (!((c >= L'a' && c <= L'z') || (c >= L'A' && c <= L'Z') || (c >= L'0' && c <= L'9')
-                || c == L'-' || c == L'.' || c == L'_'))
-            break;
-        szOut[i] = c;
-    }
-    szOut[i] = 0;
-}
-
 /* The domain's name in the form the flag asks for (DS_RETURN_DNS_NAME or DS_RETURN_FLAT_NAME). */
 static DWORD GetDomainNameAs(LPCWSTR pszDomain, ULONG ulFlag, LPWSTR pszOut, INT *pcchOut)
 {
-    WCHAR szDomain[MAX_DOMAIN_CCH];
     PDOMAIN_CONTROLLER_INFOW pInfo = NULL;
     DWORD dwError;
 
-    ReadDomainArgument(pszDomain, szDomain);
-    dwError = DsGetDcNameW(NULL, szDomain, NULL, NULL, ulFlag, &pInfo);
+    dwError = DsGetDcNameW(NULL, pszDomain, NULL, NULL, ulFlag, &pInfo);
     if (dwError == ERROR_SUCCESS) {
         dwError = CopyName(pInfo->DomainName, pszOut, MAX_DOMAIN_CCH, pcchOut);
         NetApiBufferFree(pInfo);
