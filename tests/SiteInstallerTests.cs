@@ -8,7 +8,7 @@ namespace Tests
 {
     // The site installer (003) through the Windows Installer stand-in, on its own copy of the seed
     // directory, its own registry and site folder, so the installed test state stays as it is.
-    public class SiteInstallerTests
+    public class SiteInstallerTests : IDisposable
     {
         readonly string _Folder = Path.Combine(Path.GetTempPath(), "gmp-site-" + Guid.NewGuid().ToString("N"));
         readonly Dictionary<string, string> _Machine = new Dictionary<string, string>();
@@ -29,6 +29,11 @@ namespace Tests
             _Machine["DIRECTORY_DATA_FILE"] = Path.Combine(_Folder, "directory.ldif");
             _Machine["MONO_REGISTRY_PATH"] = Path.Combine(_Folder, "registry");
             _Machine["DISPLAY"] = "";
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_Folder, true);
         }
 
         string GmpRegistryValues()
