@@ -68,6 +68,9 @@ namespace Tests
             finally
             {
                 gmp.SetValue("INSTALL", installed);
+                // Mono writes the registry file later unless flushed, and a write then could
+                // meet the native helpers reading GMDBPATH from it.
+                gmp.Close();
             }
         }
 

@@ -10,7 +10,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace SqlServer
 {
@@ -65,7 +64,19 @@ namespace SqlServer
                 while (true)
                 {
                     TcpClient client = listener.AcceptTcpClientAsync(stop.Token).AsTask().Result;
-                    Task.Run(() => new TdsSession(client, catalog).Run());
+                    // A thread of its own for each session: pooled client connections stay open and
+                    // idle, and would starve the thread pool that new logins need.
+                    new Thread(() =>
+                    {
+                        try
+                        {
+                            new TdsSession(client, catalog).Run();
+                        }
+                        catch (Exception e)
+                        {
+                            Console.WriteLine("session failed: " + e);
+                        }
+                    }) { IsBackground = true }.Start();
                 }
             }
             catch (AggregateException e) when (e.InnerException is OperationCanceledException)
