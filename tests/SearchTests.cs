@@ -8,6 +8,12 @@ namespace Tests
     // Job 9: the searches for members to add, as the group page's pickers make them.
     public class SearchTests
     {
+        public SearchTests()
+        {
+            Env.ConfigureDomain();
+            ExcludeOUs(null);
+        }
+
         static string[] Column(DataSet found, string column)
         {
             return found.Tables[0].Rows.Cast<DataRow>().Select(row => (string)row[column]).ToArray();
@@ -24,8 +30,6 @@ namespace Tests
         [Fact]
         public void UsersAreFoundByAnyNameInEveryDomainOrTheOneNamed()
         {
-            Env.ConfigureDomain();
-            ExcludeOUs(null);
             ObjectDataSource source = new ObjectDataSource();
             // Sales Team has mail, so only users with an address are offered.
             DataSet found = source.GetUserListForAddition("jdoe", "CORP", null, "Sales Team", "CORP", "Smith");
@@ -42,8 +46,6 @@ namespace Tests
         [Fact]
         public void GroupsAreOfferedByTheTargetGroupsType()
         {
-            Env.ConfigureDomain();
-            ExcludeOUs(null);
             ObjectDataSource source = new ObjectDataSource();
             // A list takes lists and mail-enabled groups, never itself.
             Assert.Equal(new[] { "Sales West" }, Column(source.GetGroupListForAddition("jdoe", "CORP", null, "Sales Team", "CORP", "Sales"), "Name"));
@@ -66,8 +68,6 @@ namespace Tests
         [Fact]
         public void PublicFoldersAndContactsAreOfferedToListsOnly()
         {
-            Env.ConfigureDomain();
-            ExcludeOUs(null);
             ObjectDataSource source = new ObjectDataSource();
             DataSet folders = source.GetPublicFolderListForAddition("jdoe", "CORP", null, "Sales Team", "CORP", "Team");
             Assert.Equal(new[] { "Team Announcements" }, Column(folders, "Name"));
