@@ -50,9 +50,11 @@ start_servers() {
     if ! listening "$SQL_PORT"; then
         nohup dotnet "$ROOT/build/SqlServer/SqlServer.dll" --port "$SQL_PORT" --data "$STATE/sql" \
             --admin "$INSTALLER_ACCOUNT" > "$STATE/sqlserver.log" 2>&1 &
+        echo $! > "$STATE/sqlserver.pid"
     fi
     if ! listening 25; then
         nohup mono "$BIN/Smtp.exe" "$STATE/mail" 25 > "$STATE/smtp.log" 2>&1 &
+        echo $! > "$STATE/smtp.pid"
     fi
     for _ in $(seq 50); do listening "$SQL_PORT" && listening 25 && return; sleep 0.2; done
     echo "The stand-in servers did not start; see $STATE/*.log" >&2
@@ -68,7 +70,7 @@ as_account() {
 installers() {
     local db=localhost
     [ "$SQL_PORT" = 1433 ] || db="localhost,$SQL_PORT"
-    as_account "$INSTALLER_ACCOUNT" mono "$BIN/InstallUtil.exe" "$@" /SITE=/LM/W3SVC/1 /VDIR=GMP \
+    as_account "$INSTALLER_ACCOUNT" mono "$BIN/InstallUtil.exe" "$@" /SITE=/LM/W3SVC/1 /VDIR=GMP "/TARGETDIR=$STATE/site" \
         "/SA=$SERVICE_ACCOUNT" "/PW=$(password "$SERVICE_ACCOUNT")" "/DB=$db" "$BIN/$INSTALLER"
 }
 

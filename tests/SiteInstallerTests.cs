@@ -36,6 +36,12 @@ namespace Tests
             Directory.Delete(_Folder, true);
         }
 
+        // The setup hands the custom actions the folder it installs the site into.
+        string Arguments()
+        {
+            return "/TARGETDIR=" + Path.Combine(_Folder, "site") + " " + Env.InstallerArguments("BaseSetupCustomAction.dll");
+        }
+
         string GmpRegistryValues()
         {
             string file = Path.Combine(_Folder, "registry", "LocalMachine", "software", "alvoza", "gmp", "values.xml");
@@ -72,7 +78,7 @@ namespace Tests
         [Fact]
         public void CommitSetsUpTheSiteAndUninstallTakesItAway()
         {
-            Assert.Contains("Done.", Env.Run("InstallUtil.exe", Env.InstallerArguments("BaseSetupCustomAction.dll"), _Machine));
+            Assert.Contains("Done.", Env.Run("InstallUtil.exe", Arguments(), _Machine));
 
             InDirectory(() =>
             {
@@ -96,17 +102,22 @@ namespace Tests
             Assert.Contains("name=\"INSTALL\"", values);
             Assert.Contains("Commit Log End", File.ReadAllText(Path.Combine(_Folder, "site", "log", "SecGMPInstallLog.txt")));
 
-            Assert.Contains("Done.", Env.Run("InstallUtil.exe", "/u " + Env.InstallerArguments("BaseSetupCustomAction.dll"), _Machine));
+            Assert.Contains("Done.", Env.Run("InstallUtil.exe", "/u " + Arguments(), _Machine));
             Assert.False(InDirectory(() => Exists("IIS://localhost/W3SVC/AppPools/GMPAppPool")));
             Assert.False(InDirectory(() => Exists("IIS://localhost/W3SVC/1/Root/GMP")));
             Assert.Null(GmpRegistryValues());
             Assert.Contains("Uninstall Log End", File.ReadAllText(Path.Combine(_Folder, "site", "log", "SecGMPUninstallLog.txt")));
+
+            // Installed again, the site gets its virtual directory and pool back.
+            Assert.Contains("Done.", Env.Run("InstallUtil.exe", Arguments(), _Machine));
+            Assert.Equal("GMPAppPool", InDirectory(() => new DirectoryEntry("IIS://localhost/W3SVC/1/Root/GMP").Properties["AppPoolId"].Value));
+            Assert.Contains("Commit Log End", File.ReadAllText(Path.Combine(_Folder, "site", "log", "SecGMPInstallLog.txt")));
         }
 
         [Fact]
         public void AWrongPasswordStopsTheCommitBeforeAnyChange()
         {
-            string arguments = Env.InstallerArguments("BaseSetupCustomAction.dll").Replace("/PW=" + Env.ServiceAccountPassword, "/PW=wrong");
+            string arguments = Arguments().Replace("/PW=" + Env.ServiceAccountPassword, "/PW=wrong");
             Assert.Contains("The installation failed", Env.Run("InstallUtil.exe", arguments, _Machine));
 
             string log = File.ReadAllText(Path.Combine(_Folder, "site", "log", "SecGMPInstallLog.txt"));

@@ -5,14 +5,22 @@ set -uo pipefail
 umask 000
 cd "$(dirname "$0")/.."
 export GMP_STATE=$PWD/build/teststate GMP_SQL_PORT=14330
+# Ends the stand-in servers that run.sh started for a state, by the process ids it recorded there.
 stop_servers() {
-    pkill -f "SqlServer.dll --port $GMP_SQL_PORT" || true
-    pkill -f "build/bin/Smtp.exe" || true
+    local file pid
+    for file in "$1"/sqlserver.pid "$1"/smtp.pid; do
+        [ -f "$file" ] || continue
+        pid=$(cat "$file")
+        rm -f "$file"
+        kill "$pid" 2>/dev/null || continue
+        for _ in $(seq 50); do kill -0 "$pid" 2>/dev/null || break; sleep 0.1; done
+    done
 }
-stop_servers
-sleep 0.5
+# The SMTP stand-in listens on port 25, one per machine: the default run state's goes too.
+stop_servers "$GMP_STATE"
+stop_servers state
 rm -rf "$GMP_STATE"
-./run.sh install > "$PWD/build/teststate-install.log" 2>&1 || { cat build/teststate-install.log; stop_servers; exit 1; }
+./run.sh install > "$PWD/build/teststate-install.log" 2>&1 || { cat build/teststate-install.log; stop_servers "$GMP_STATE"; exit 1; }
 # Users of the seed that the tests act as through a Windows identity.
 for account in 'CORP\aadmin' 'CORP\jdoe'; do
     id "$account" >/dev/null 2>&1 || useradd --badname -M -d /nonexistent -s /usr/sbin/nologin "$account"
@@ -27,5 +35,5 @@ sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: 
     while read -r total errors failed skipped; do
         echo "tests: $((total - errors - failed - skipped)) passed, $((errors + failed)) failed, $skipped skipped"
     done
-stop_servers
+stop_servers "$GMP_STATE"
 exit $status
