@@ -33,7 +33,8 @@ namespace Tests
             {
                 { "NTLM_USER_FILE", Path.Combine(Env.State, "ntlm_Administrator") }
             };
-            string output = Env.Run("InstallUtil.exe", Env.InstallerArguments("GMDBSetup.dll"), asAdministrator);
+            // The setup may name the service account in another case than its login has.
+            string output = Env.Run("InstallUtil.exe", Env.InstallerArguments("GMDBSetup.dll").Replace("gmpsvc", "GMPSVC"), asAdministrator);
             Assert.Contains("Done.", output);
 
             Assert.Contains("RecentlyDeleted", Names("SELECT name FROM sys.tables"));

@@ -136,6 +136,9 @@ namespace GMDBSetup
       RegistryKey rk3 = rk2.CreateSubKey("GMP");
 
       rk3.SetValue("GMDBPATH", location);
+      rk3.Close();
+      rk2.Close();
+      rk1.Close();
     }
     /// <summary>
     /// GetDBLocation
@@ -243,16 +246,18 @@ namespace GMDBSetup
 
       SqlCommand commandPR = new SqlCommand(creationString, connection);
 
-      // Any failure, not only "table already exists", is logged as already existing; FindTable
-      // below then returns null if the table really was never created.
+      // Only "table already exists" (error 2714) is logged as already existing; any other
+      // failure is passed on and stops the install.
       try
       {
         commandPR.ExecuteNonQuery();
 
         WriteInstallLogLine(sw, "    InstallerCreateTable - table " + tableName + " created");
       }
-      catch (Exception)
+      catch (SqlException ex)
       {
+        if (ex.Number != 2714)
+          throw;
         // already exists
         WriteInstallLogLine(sw, "    InstallerCreateTable - table " + tableName + " already exists");
       }
@@ -310,9 +315,8 @@ namespace GMDBSetup
         // get existing login
         foreach (Microsoft.SqlServer.Management.Smo.Login l in dbServer.Logins)
         {
-          // If no name matches exactly by case, login stays null and user creation later fails
-          // with a NullReferenceException.
-          if (l.Name.Equals(serviceAccount))
+          // Matched without regard to case, as the server found the login.
+          if (l.Name.Equals(serviceAccount, StringComparison.OrdinalIgnoreCase))
           {
             login = l;
             break;

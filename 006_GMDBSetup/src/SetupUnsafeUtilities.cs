@@ -95,8 +95,9 @@ namespace GMDBSetup
 
       string dirFqdn = null;
       // A flat DNS name becomes an LDAP-style DN, e.g. "corp.example.com" turns into
-      // "DC=corp,DC=example,DC=com". If the native call failed, fqdnDomainName is null and Split
-      // throws.
+      // "DC=corp,DC=example,DC=com". If the native call failed, the result is null.
+      if (fqdnDomainName == null)
+        return null;
       string[] dnSections = fqdnDomainName.Split((".").ToCharArray());
       for (int i = 0; i < dnSections.Length; i++)
       {
