@@ -46,6 +46,7 @@ namespace Tests
 
             Assert.StartsWith("FAILURE : Only one option may be used.",
                 Env.Run("AddGroupsToGMP.exe", Argument("-GROUP:CORP\\Managers") + " " + Argument(ou)));
+            Assert.StartsWith("AddGroupsToGMP [-GROUP:<group name>]", Env.Run("AddGroupsToGMP.exe", "-help"));
         }
 
         static bool HasMemberWriteRule(string dn, string sid)

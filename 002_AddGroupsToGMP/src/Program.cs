@@ -47,6 +47,12 @@ namespace AddGroupsToGMP
                 // The count of 2 splits only at the first colon, so any later colon stays in the
                 // value.
                 nameValuePair = args[i].Split(split, 2);
+                // An argument without a colon is no option: the usage is shown.
+                if (nameValuePair.Length < 2)
+                {
+                    Usage();
+                    return;
+                }
                 optionName = nameValuePair[0];
                 optionValue = nameValuePair[1];
                 // Option names are matched case-insensitively, and unrecognised names are ignored
@@ -162,6 +168,9 @@ namespace AddGroupsToGMP
                 }
 
              }
+            results.Dispose();
+            search.Dispose();
+            root.Dispose();
          }
         static private bool IsGroupInDB(string groupSid,bool writeToConsole)
         {
@@ -221,6 +230,9 @@ namespace AddGroupsToGMP
                 IsGroupInDB(sidText, true);
 
             }
+            results.Dispose();
+            search.Dispose();
+            root.Dispose();
         }
         #endregion
     }
