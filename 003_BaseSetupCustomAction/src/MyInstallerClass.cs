@@ -20,6 +20,9 @@ namespace BaseSetupCustomAction
         [DllImport("advapi32.dll")]
         public static extern int LogonUserA(String lpszUserName, String lpszDomain, String lpszPassword, int dwLogonType, int dwLogonProvider, ref IntPtr phToken);
 
+        [DllImport("kernel32.dll")]
+        public static extern bool CloseHandle(IntPtr hObject);
+
         [DllImport("SetupNativeUtils")]
         private static extern unsafe int GetDomainName(char* lpDomain, int* pcchDomain);
 
@@ -56,7 +59,7 @@ namespace BaseSetupCustomAction
         /// <summary>
         /// Turns a flat domain name into an LDAP-style distinguished name, for example
         /// "corp.example.com" becomes "DC=corp,DC=example,DC=com". If the native call fails,
-        /// domainName stays null and the Split throws.
+        /// the result is null.
         /// </summary>
         public static unsafe string GetFQDNDomainName(string flatDomainName)
         {
@@ -81,6 +84,8 @@ namespace BaseSetupCustomAction
             string[] dcs = null;
             string delim = ".";
             char[] delimiters = delim.ToCharArray();
+            if (domainName == null)
+                return null;
             dcs = domainName.Split(delimiters);
             for (int i = 0; i < dcs.Length; ++i)
             {
@@ -170,12 +175,13 @@ namespace BaseSetupCustomAction
 
 
                 // A network logon only checks the credentials; a nonzero return means success. The
-                // token handle is not closed here.
+                // token handle is closed at once.
                 int ret = SetupUnsafeUtilities.LogonUserA(userName, domainName, password,
                     SetupUnsafeUtilities.LOGON32_LOGON_NETWORK, SetupUnsafeUtilities.LOGON32_PROVIDER_DEFAULT, ref tokenHandle);
 
                 if (ret != 0)
                 {
+                    SetupUnsafeUtilities.CloseHandle(tokenHandle);
                     WriteInstallLogLine(sw, "Service account verified, installation will continue");
                 }
                 else
