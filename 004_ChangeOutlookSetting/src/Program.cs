@@ -189,6 +189,8 @@ namespace ChangeOutlookSetting
                 string searchPath = "(&(objectCategory=group)(objectClass=group)(|(sAMAccountName=" + filterName + ")(name=" + filterName + ")))";
                 DirectorySearcher searcher = new DirectorySearcher(entryRoot, searchPath);
                 SearchResult result = searcher.FindOne();
+                searcher.Dispose();
+                entryRoot.Dispose();
                 if (result == null)
                 {
                     Console.WriteLine("!!!***** Unable to find group in directory NOT UPDATED - " + domainName + "\\" + accountName);
@@ -222,12 +224,14 @@ namespace ChangeOutlookSetting
                         Console.Write( except.ToString() );
                         Console.WriteLine("");
                         failures = failures + 1;
+                        entry.Dispose();
                         continue;
                     }
                     Console.WriteLine("Successfully updated - " + domainName + "\\" + accountName );
                     Console.WriteLine("");
                     successes = successes + 1;
                 }
+                entry.Dispose();
             }
             connection.Close();
         }
