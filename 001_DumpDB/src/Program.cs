@@ -34,6 +34,8 @@ namespace DumpDB
                 Console.WriteLine("Additional     - " + groupReader.GetInt64(4).ToString());
                 Console.WriteLine("");
             }            
+            groupReader.Close();
+            gmp.Close();
         }
     }
 }
