@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Specialized;
+using System.DirectoryServices;
 using System.Security.Principal;
 using System.Web.UI;
 using System.Web.UI.WebControls;
@@ -29,6 +31,36 @@ namespace Tests
             Assert.Equal(new[] { Domain + "1110", Domain + "1130", Domain + "1131", Domain + "513" }, Sorted(user.GetTokenGroupsGlobalAndUniversal()));
             Assert.True(user.GetExpandedSIDs("CORP").Contains(Domain + "1132"));
             Assert.False(user.GetExpandedSIDs("CORP").Contains(Domain + "1120"));
+            Assert.Equal(4, user.GetTokenGroupsGlobalAndUniversal().Count);
+            Assert.Null(new UserObject("CORP\\nobody").Email);
+
+            // Two domain local groups that are members of each other, one holding Managers.
+            DirectoryEntry ou = new DirectoryEntry("LDAP://OU=" + Env.SGOU + ",DC=corp,DC=example,DC=com");
+            DirectoryEntry first = LocalGroup(ou, "Audit One", Env.Dn("Managers", Env.SGOU));
+            DirectoryEntry second = LocalGroup(ou, "Audit Two", Env.Dn("Audit One", Env.SGOU));
+            try
+            {
+                first.Properties["member"].Add(Env.Dn("Audit Two", Env.SGOU));
+                first.CommitChanges();
+                StringCollection sids = new UserObject("CORP\\jdoe").GetExpandedSIDs("CORP");
+                Assert.True(sids.Contains(Utilities.GetTextualSidFromAccountName("CORP\\Audit One")));
+                Assert.True(sids.Contains(Utilities.GetTextualSidFromAccountName("CORP\\Audit Two")));
+            }
+            finally
+            {
+                first.DeleteTree();
+                second.DeleteTree();
+            }
+        }
+
+        static DirectoryEntry LocalGroup(DirectoryEntry ou, string name, string member)
+        {
+            DirectoryEntry group = ou.Children.Add("CN=" + name, "group");
+            group.Properties["sAMAccountName"].Value = name;
+            group.Properties["groupType"].Value = (int)GroupType.SGDomainLocal;
+            group.Properties["member"].Add(member);
+            group.CommitChanges();
+            return group;
         }
 
         static string Roles(string user)

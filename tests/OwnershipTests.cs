@@ -53,6 +53,12 @@ namespace Tests
             Assert.Contains("S-1-5-21-1004336348-1177238915-682003330-1130)", Acl("CoOwner Test List"));
             group.UpdateGroupACL(false);
             Assert.DoesNotContain("S-1-5-21-1004336348-1177238915-682003330-1111)", Acl("CoOwner Test List"));
+            // A save refused to a user who is not an owner leaves the rule as it is.
+            group = Env.OpenGroup(list, "CORP\\cdiaz");
+            group.AllowManageWithOutlook = true;
+            int messageId;
+            Assert.False(group.Save(HttpContext.Current.Response, out messageId));
+            Assert.DoesNotContain("S-1-5-21-1004336348-1177238915-682003330-1111)", Acl("CoOwner Test List"));
 
             Utilities.RemoveCoOwnerFromGroup(false, "CORP\\asmith", key, "CORP\\jdoe");
             Assert.Single(Env.Logs(key, LogEntryActionType.RemoveCoOwner));

@@ -53,6 +53,15 @@ namespace Tests
             Assert.Equal((int)MessageId.MemberRemoved, Utilities.ApproveRequest(HttpContext.Current.Request, leaveId, RequestType.Remove, "CORP\\bwong"));
             Assert.False(Env.Members("Request Test List", Env.DLOU).Contains(Env.Dn("John Doe", "Staff")));
             Assert.Single(Env.Logs(key, LogEntryActionType.RemoveMember));
+
+            // A member who could not be removed is not told that the request was approved, and it
+            // stays.
+            group.AddRemoveRequest(HttpContext.Current.Request, "jdoe", "CORP", "jdoe", "CORP", "Not a member");
+            leaveId = (long)Env.Query("SELECT RequestId FROM dbo.Requests WHERE GroupSid = @p0", key)[0][0];
+            Env.WebRequest(null);
+            Assert.Equal((int)MessageId.MemberNotRemoved, Utilities.ApproveRequest(HttpContext.Current.Request, leaveId, RequestType.Remove, "CORP\\bwong"));
+            Assert.Single(Env.Mail("Subject: Request to leave group - " + list + " approved."));
+            Assert.Single(Env.Query("SELECT RequestId FROM dbo.Requests WHERE RequestId = @p0", leaveId));
         }
     }
 }

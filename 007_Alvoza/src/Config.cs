@@ -89,6 +89,7 @@ namespace Alvoza
                 // An empty "name" collection throws on index 0, and the catch turns that into
                 // false.
                 string domainPath = (string)domainDE.Properties["name"][0];
+                domainDE.Dispose();
 
                 if (domainPath != null)
                 {
@@ -833,6 +834,7 @@ namespace Alvoza
                     // The value only has to exist as a string, whatever it holds. A non-string
                     // value makes the cast throw, which falls to the catch and gives "YES".
                     string hkEntry = (string)key.GetValue("NoSAMNameChange");
+                    key.Close();
                     if (hkEntry == null)
                     {
                         // Registry key not found - OK to set SAMName

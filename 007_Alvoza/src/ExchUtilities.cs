@@ -49,8 +49,10 @@ namespace Alvoza
 
                 //create the runspace with the rs configuration
                 Runspace runspace = RunspaceFactory.CreateRunspace(rsConfig);
-                // Opening succeeds only when the snap-in loaded. The runspace is never closed.
+                // Opening succeeds only when the snap-in loaded. The runspace is closed again at
+                // once.
                 runspace.Open();
+                runspace.Close();
                 retval=true;
 
             }

@@ -291,7 +291,7 @@ namespace Alvoza
 				string ou = null;
 				// When both group types share one OU it is searched once. Otherwise the DL OU is
 				// searched first and the SG OU only if nothing is found.
-				if (uString.Equals(dlu, StringComparison.InvariantCultureIgnoreCase))
+				if (uString != null && uString.Equals(dlu, StringComparison.InvariantCultureIgnoreCase))
 				{
 					ou = Utilities.GetObjectDN(uString, _Domain, "organizationalUnit");
 					ldap1 = "LDAP://" + _DomainController + "/" + ou;
@@ -1391,9 +1391,10 @@ namespace Alvoza
 				messageId = (int)MessageId.AttemptedUpdateNotOwner;
 			}
 
-			// The Outlook ACL update runs after every branch, including the not-owner branch. It
-			// uses the current AllowManageWithOutlook value to grant or revoke.
-			UpdateGroupACL(_AllowManageWithOutlook);
+			// The Outlook ACL update runs only after a save that succeeded. It uses the current
+			// AllowManageWithOutlook value to grant or revoke.
+			if (fRetVal)
+				UpdateGroupACL(_AllowManageWithOutlook);
 
 			return fRetVal;
 		}
@@ -2473,7 +2474,7 @@ namespace Alvoza
 				int dlDoLo = (int)GroupType.DLDomainLocal;
 				ldapSearch =
 					"(&(objectClass=group)" +
-					"(!groupType=" + dlDoLo + ")(!groupType=" + dlGl + ")(!groupType=" + dlUni + ")" +
+					"(!(groupType=" + dlDoLo + "))(!(groupType=" + dlGl + "))(!(groupType=" + dlUni + "))" +
 					"(managedBy=" + safeOwner + "))";
 				max = Config.GetSGMax(_User.Domain);
 			}

@@ -193,7 +193,10 @@ namespace Alvoza
                         listRow[2] = currentFlatDomain;
                         listTable.Rows.Add(listRow);
                     }
+                    entry.Dispose();
                 }
+                results.Dispose();
+                deSearch.Dispose();
             }
 
             // Sorting happens after all domains have been gathered, so rows from different domains
@@ -441,6 +444,7 @@ namespace Alvoza
                         listTable.Rows.Add(listRow);
                     }
                 }
+                results.Dispose();
             }
 
             DataView view = listTable.DefaultView;
@@ -541,7 +545,9 @@ namespace Alvoza
                         listTable.Rows.Add(listRow);
                     }
                 }
+                results.Dispose();
             }
+            deSearch.Dispose();
 
             DataView view = listTable.DefaultView;
             view.Sort = "Domain, Name ASC";
@@ -675,7 +681,9 @@ namespace Alvoza
 
                         listTable.Rows.Add(listRow);
                     }
+                    entry.Dispose();
                 }
+                results.Dispose();
             }
 
             DataView view = listTable.DefaultView;

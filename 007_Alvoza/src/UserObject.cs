@@ -176,20 +176,25 @@ namespace Alvoza
                     return this._Entry;
                 }
 
-                // This result is never stored in _Entry, so every read of Entry or Email runs a
-                // new search.
+                // The entry found is kept in _Entry, so later reads of Entry or Email do not search
+                // again.
                 DirectoryEntry dom = Utilities.GetDirectoryEntryFromDomainFlatName(this._Domain);
 
                 // The name is escaped so that characters such as '*' or '(' match literally and
                 // cannot change the filter.
                 string query = "(&(objectClass=user)(sAMAccountName=" + EscapeLdapFilterValue(this._Name) + "))";
                 DirectorySearcher ds = new DirectorySearcher(dom, query);
-                // FindOne returns null when no user matches, so the next line then throws a
-                // NullReferenceException.
+                // FindOne returns null when no user matches, and so does Entry then.
                 SearchResult sr = ds.FindOne();
-                DirectoryEntry entry = sr.GetDirectoryEntry();
+                ds.Dispose();
+                dom.Dispose();
+                if (sr == null)
+                {
+                    return null;
+                }
 
-                return entry;
+                this._Entry = sr.GetDirectoryEntry();
+                return this._Entry;
             }
         }
 
@@ -203,8 +208,9 @@ namespace Alvoza
 
                 de = this.Entry;
 
-                // Only the first value of "mail" is returned; null means the attribute is not set.
-                if (de.Properties.Contains("mail"))
+                // Only the first value of "mail" is returned; null means the attribute is not set
+                // or there is no such user.
+                if (de != null && de.Properties.Contains("mail"))
                 {
                     return (string)de.Properties["mail"][0];
                 }
@@ -236,6 +242,7 @@ namespace Alvoza
                 // One member clause per DN, so a single search finds every group that directly
                 // holds any DN of the current level.
                 filter += "(member=" + EscapeLdapFilterValue(groupDN) + ")";
+                nextSearchCollection.Add(groupDN);
             }
 
             filter += "))";
@@ -244,11 +251,18 @@ namespace Alvoza
             
             {
                 int results = 0;
-                foreach (SearchResult sr in ds.FindAll())
+                SearchResultCollection found = ds.FindAll();
+                foreach (SearchResult sr in found)
                 {
                     string dn = (string)sr.GetDirectoryEntry().Properties["distinguishedName"][0];
-                    // The DNs found at this level become the member values searched at the next
-                    // level of nesting.
+                    // A group already searched with was found at an earlier level.
+                    if (groupsToSearchWith.Contains(dn))
+                    {
+                        continue;
+                    }
+
+                    // The DNs found at this level are added to the member values searched at the
+                    // next level of nesting.
                     nextSearchCollection.Add(dn);
 
                     string samName = (string)sr.GetDirectoryEntry().Properties["sAMAccountName"][0];
@@ -258,8 +272,12 @@ namespace Alvoza
                     results++;
                 }
 
-                // Recursion stops when a level finds no groups. There is no check for groups
-                // already visited, so a cycle among domain local groups keeps recursing.
+                found.Dispose();
+                ds.Dispose();
+                de.Dispose();
+
+                // Recursion stops when a level finds no new groups, so a cycle among domain local
+                // groups ends too.
                 if (results != 0)
                 {
                     StringCollection addedMemberships = null;
@@ -304,6 +322,7 @@ namespace Alvoza
                 LdapConnection lc = new LdapConnection(ldi);
 
                 SearchResponse Sresponse = (System.DirectoryServices.Protocols.SearchResponse)lc.SendRequest(sr);
+                lc.Dispose();
 
                 // Only one entry is expected, since the search is base scope against the SID-bound
                 // DN.
@@ -331,9 +350,13 @@ namespace Alvoza
             // when any part of it is missing.
             if (this._ExpandedSIDsDomain == null || this._ExpandedSIDs == null || this._ExpandedDNs == null || !this._ExpandedSIDsDomain.Equals(domain, StringComparison.InvariantCultureIgnoreCase))
             {
-                // This is the cached token-group collection itself, so adding local group SIDs
-                // below also changes what GetTokenGroupsGlobalAndUniversal returns.
-                StringCollection allGroups = this.GetTokenGroupsGlobalAndUniversal();
+                // A copy of the cached token groups, so adding local group SIDs below leaves what
+                // GetTokenGroupsGlobalAndUniversal returns as it is.
+                StringCollection allGroups = new StringCollection();
+                foreach (string tokenGroup in this.GetTokenGroupsGlobalAndUniversal())
+                {
+                    allGroups.Add(tokenGroup);
+                }
 
                 this._ExpandedDNs = new StringCollection();
 

@@ -341,7 +341,7 @@ namespace Alvoza
                             }
                             // if it is a comma and the previous char was not escaped
                             // we need to end
-                            else if ((i > 1 && ary[i] == ',' && ary[i - 1] != '\\'))
+                            else if ((i > 0 && ary[i] == ',' && ary[i - 1] != '\\'))
                             {
                                 //It is end of name
                                 break;
@@ -502,6 +502,10 @@ namespace Alvoza
                 
             // Each directory has only one group with the name "groupName"
             SearchResult ory_one = ds.FindOne();
+            if (ory_one == null)
+            {
+                return null;
+            }
 
             // We're going to pull the members property of this one.
             foreach (string mem in ory_one.GetDirectoryEntry().Properties["member"])
@@ -762,8 +766,7 @@ namespace Alvoza
 
             if (retVal == 3 ||
                 retVal == 25 ||
-                retVal == 18 ||
-                retVal == 32)
+                retVal == 18)
             {                
                 // Save the info about when we changed this group in the DcCache.
                 group.SaveDcCacheEntry(false);
@@ -1039,6 +1042,8 @@ namespace Alvoza
                     return false;
                 }                
                 
+                groupName = (string)ory.GetDirectoryEntry().Properties["sAMAccountName"][0];
+                groupDomain = theDomain;
                 return true;
             }
             return true;

@@ -678,11 +678,16 @@ namespace System.DirectoryServices
         }
     }
 
-    public class SearchResultCollection : ReadOnlyCollectionBase
+    public class SearchResultCollection : ReadOnlyCollectionBase, IDisposable
     {
         internal SearchResultCollection(List<SearchResult> results)
         {
             InnerList.AddRange(results);
+        }
+
+        public void Dispose()
+        {
+            InnerList.Clear();
         }
 
         internal SearchResult this[int index]

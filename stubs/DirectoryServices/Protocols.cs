@@ -21,13 +21,18 @@ namespace System.DirectoryServices.Protocols
         }
     }
 
-    public class LdapConnection
+    public class LdapConnection : IDisposable
     {
         private readonly string _Server;
 
         public LdapConnection(LdapDirectoryIdentifier identifier)
         {
             _Server = identifier.Server;
+        }
+
+        // Each request reads the data file anew, so no connection stays open.
+        public void Dispose()
+        {
         }
 
         public DirectoryResponse SendRequest(DirectoryRequest request)

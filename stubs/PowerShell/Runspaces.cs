@@ -55,6 +55,10 @@ namespace System.Management.Automation.Runspaces
         {
         }
 
+        public void Close()
+        {
+        }
+
         public Pipeline CreatePipeline()
         {
             return new Pipeline();
