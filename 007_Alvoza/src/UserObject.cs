@@ -240,7 +240,8 @@ namespace Alvoza
             foreach (string groupDN in groupsToSearchWith)
             {
                 // One member clause per DN, so a single search finds every group that directly
-                // holds any DN of the current level.
+                // holds any DN searched so far. Each DN goes on to the next level too, so groups
+                // found before are known there.
                 filter += "(member=" + EscapeLdapFilterValue(groupDN) + ")";
                 nextSearchCollection.Add(groupDN);
             }
