@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Jobs 10 to 12: accounts and roles, the evaluation period, and the page helpers.
+    // Accounts and roles, the evaluation period, and the page helpers.
     public class AccountTests
     {
         const string Domain = "S-1-5-21-1004336348-1177238915-682003330-";

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Job 1: the global settings and the configuration of a domain.
+    // The global settings and the configuration of a domain.
     public class ConfigurationTests
     {
         [Fact]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    // The database installer (006), ManageErrorLog (005), the global configuration and the error
+    // The database installer (GMDBSetup), ManageErrorLog, the global configuration and the error
     // log, against the SQL Server stand-in that ./run.sh install set up.
     public class DatabaseTests
     {

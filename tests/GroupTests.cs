@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Jobs 2 and 3: creating a group, the name and e-mail rules, loading and updating a group.
+    // Creating a group, the name and e-mail rules, loading and updating a group.
     public class GroupTests
     {
         public GroupTests()

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Job 4: adding and removing members in each edit mode, several at once, and from another group.
+    // Adding and removing members in each edit mode, several at once, and from another group.
     public class MembershipTests
     {
         public MembershipTests()

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Jobs 6 to 8: co-owners, who counts as owner, the owners' quota, and deleting a group.
+    // Co-owners, who counts as owner, the owners' quota, and deleting a group.
     public class OwnershipTests
     {
         public OwnershipTests()

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Job 5: requests to join and to leave, approved or denied by the owner.
+    // Requests to join and to leave, approved or denied by the owner.
     public class RequestTests
     {
         [Fact]

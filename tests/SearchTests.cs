@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Job 9: the searches for members to add, as the group page's pickers make them.
+    // The searches for members to add, as the group page's pickers make them.
     public class SearchTests
     {
         public SearchTests()

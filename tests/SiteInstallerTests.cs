@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    // The site installer (003) through the Windows Installer stand-in, on its own copy of the seed
+    // The site installer (BaseSetupCustomAction) through the Windows Installer stand-in, on its own copy of the seed
     // directory, its own registry and site folder, so the installed test state stays as it is.
     public class SiteInstallerTests : IDisposable
     {

@@ -1,5 +1,5 @@
 // SMO stand-in: replaces Microsoft.SqlServer.Management.Smo (SQL Server Management Objects) for the members
-// 006_GMDBSetup calls. Each object issues plain T-SQL through System.Data.SqlClient to the server it names,
+// GMDBSetup calls. Each object issues plain T-SQL through System.Data.SqlClient to the server it names,
 // with the connection the project uses (Windows login); databases, logins, users and tables are read from
 // the server's catalog views (sys.databases, sys.server_principals, sys.database_principals, sys.tables,
 // sys.columns) on every access, so nothing is cached.

@@ -14,8 +14,8 @@ $(NATIVE_BIN)/libwin32.so: $(NATIVE_ROOT)/stubs/Win32/win32.c $(NATIVE_HEADERS)
 	mkdir -p $(NATIVE_BIN)
 	gcc $(NATIVE_CFLAGS) -shared -Wl,-soname,libwin32.so -o $@ $< -lpthread
 
-$(NATIVE_BIN)/libAlvozaNativeUtils.so: $(NATIVE_ROOT)/007_Alvoza/native/AlvozaNativeUtils.c $(NATIVE_BIN)/libwin32.so $(NATIVE_HEADERS)
+$(NATIVE_BIN)/libAlvozaNativeUtils.so: $(NATIVE_ROOT)/Alvoza/native/AlvozaNativeUtils.c $(NATIVE_BIN)/libwin32.so $(NATIVE_HEADERS)
 	gcc $(NATIVE_CFLAGS) -shared -o $@ $< -L$(NATIVE_BIN) -lwin32 -Wl,-rpath,'$$ORIGIN'
 
-$(NATIVE_BIN)/libSetupNativeUtils.so: $(NATIVE_ROOT)/003_BaseSetupCustomAction/native/SetupNativeUtils.c $(NATIVE_BIN)/libwin32.so $(NATIVE_HEADERS)
+$(NATIVE_BIN)/libSetupNativeUtils.so: $(NATIVE_ROOT)/BaseSetupCustomAction/native/SetupNativeUtils.c $(NATIVE_BIN)/libwin32.so $(NATIVE_HEADERS)
 	gcc $(NATIVE_CFLAGS) -shared -o $@ $< -L$(NATIVE_BIN) -lwin32 -Wl,-rpath,'$$ORIGIN'
