@@ -153,7 +153,7 @@ namespace Alvoza
             }
             catch (Exception e)
             {
-                ErrorLog.AddErrorLog("GetFlatDomainNameFromFQDN Exception", "" + e.ToString());
+                ErrorLog.AddErrorLog("GetFlatDomainNameFromFQDN Exception", e.ToString());
             }
 
             return retVal;
@@ -178,10 +178,10 @@ namespace Alvoza
                 filter = "(&(objectClass=" + EscapeLdapFilterValue(objectType) + ")(name=" + EscapeLdapFilterValue(objectName) + "))";
             }
             DirectorySearcher ds = new DirectorySearcher(root, filter);
-            SearchResult ory = null;
+            SearchResult result = null;
             try
             {
-                ory = ds.FindOne();
+                result = ds.FindOne();
             }
             // This next catch clause is just to recover from 
             // an exception which will be thrown during domain 
@@ -197,9 +197,9 @@ namespace Alvoza
                     throw;
                 }
             }
-            if (ory != null)
+            if (result != null)
             {
-                return (string)ory.GetDirectoryEntry().Properties["distinguishedName"][0];
+                return (string)result.GetDirectoryEntry().Properties["distinguishedName"][0];
             }
             else 
             {
@@ -222,10 +222,10 @@ namespace Alvoza
                 filter = "(&(objectClass=" + EscapeLdapFilterValue(objectType) + ")(sAMAccountName=" + EscapeLdapFilterValue(objectName) + "))";
             }
             DirectorySearcher ds = new DirectorySearcher(root, filter);
-            SearchResult ory = ds.FindOne();
-            if (ory != null)
+            SearchResult result = ds.FindOne();
+            if (result != null)
             {
-                return (string)ory.GetDirectoryEntry().Properties["distinguishedName"][0];
+                return (string)result.GetDirectoryEntry().Properties["distinguishedName"][0];
             }
             else
             {
@@ -253,12 +253,12 @@ namespace Alvoza
             DirectoryEntry root = GetDirectoryEntryFromDomainFlatName(objectDomain);
             string filter = "(sAMAccountName=" + EscapeLdapFilterValue(objectName) + ")";
             DirectorySearcher ds = new DirectorySearcher(root, filter);
-            SearchResult ory = ds.FindOne();
-            if (ory != null)
+            SearchResult result = ds.FindOne();
+            if (result != null)
             {
-                if (ory.GetDirectoryEntry().Properties["objectClass"].Contains("group"))
+                if (result.GetDirectoryEntry().Properties["objectClass"].Contains("group"))
                 {
-                    GroupType type = (GroupType) ory.GetDirectoryEntry().Properties["groupType"][0];
+                    GroupType type = (GroupType) result.GetDirectoryEntry().Properties["groupType"][0];
                     if (GroupType.DLDomainLocal != type &&
                         GroupType.DLGlobal != type &&
                         GroupType.DLUniversal != type)
@@ -280,14 +280,14 @@ namespace Alvoza
             DirectoryEntry root = GetDirectoryEntryFromDomainFlatName(objectDomain);
             string filter = "(sAMAccountName=" + EscapeLdapFilterValue(objectName) + ")";
             DirectorySearcher ds = new DirectorySearcher(root, filter);
-            SearchResult ory = ds.FindOne();
-            if (ory == null) 
+            SearchResult result = ds.FindOne();
+            if (result == null) 
             {
                 retVal = "Unknown Type";
             }
-            else if (ory.GetDirectoryEntry().Properties["objectClass"].Contains("group"))
+            else if (result.GetDirectoryEntry().Properties["objectClass"].Contains("group"))
             {
-                GroupType type = (GroupType) ory.GetDirectoryEntry().Properties["groupType"][0];
+                GroupType type = (GroupType) result.GetDirectoryEntry().Properties["groupType"][0];
                 if (GroupType.DLDomainLocal == type ||
                     GroupType.DLGlobal == type ||
                     GroupType.DLUniversal == type)
@@ -402,18 +402,18 @@ namespace Alvoza
           
             if (memberType.Equals("user"))
             {
-                return 3;
+                return (int)MessageId.MemberAdded;
             }
             else if (memberType.Equals("group"))
             {
-                return 25;
+                return (int)MessageId.GroupMemberAdded;
             }
             else if (memberType.Equals("publicFolder"))
             {
-                return 26;
+                return (int)MessageId.PublicFolderAdded;
             }
             else
-                return 27;
+                return (int)MessageId.ContactAdded;
         }
         
         static public int AddOwnerToGroup(string newMember, string memberType, DirectoryEntry groupEntry)
@@ -435,10 +435,10 @@ namespace Alvoza
             }
             if (memberType.Equals("user"))
             {
-                return 3;
+                return (int)MessageId.MemberAdded;
             }
             else
-                return 25;
+                return (int)MessageId.GroupMemberAdded;
         }
         
         static public int RemoveMemberFromGroup(string member, Group group)
@@ -484,11 +484,11 @@ namespace Alvoza
                 // answered in the affirmative (wink wink).
                 if (-2147950645L != e.ErrorCode)
                 {
-                    return 32;   // StatusGroupMembershipToBeRemovedIndirectlyApproved
+                    return (int)MessageId.MemberNotRemoved;   // StatusGroupMembershipToBeRemovedIndirectlyApproved
                 }
             }
             // Status - Group membership approved.
-            return 18;
+            return (int)MessageId.MemberRemoved;
             
         }
 
@@ -501,14 +501,14 @@ namespace Alvoza
             DirectorySearcher ds = new DirectorySearcher(root, filter);
                 
             // Each directory has only one group with the name "groupName"
-            SearchResult ory_one = ds.FindOne();
-            if (ory_one == null)
+            SearchResult result = ds.FindOne();
+            if (result == null)
             {
                 return null;
             }
 
             // We're going to pull the members property of this one.
-            foreach (string mem in ory_one.GetDirectoryEntry().Properties["member"])
+            foreach (string mem in result.GetDirectoryEntry().Properties["member"])
             {
                 if (memberName == GetSamNameFromDN(mem))
                 {
@@ -606,11 +606,11 @@ namespace Alvoza
 
                 if (requestType == RequestType.Join)
                 {
-                    retVal = 14;
+                    retVal = (int)MessageId.JoinRequestAdded;
                 }
                 else
                 {
-                    retVal = 15;
+                    retVal = (int)MessageId.RemoveRequestAdded;
                 }
             }
 
@@ -734,8 +734,8 @@ namespace Alvoza
             string memberDisplayName;
             string groupName;
             string groupDomain;
-            int statusNumber = 0;
-            int failureMessNum = 0;
+            int subjectId = 0;
+            int bodyId = 0;
             int retVal = 0;
 
             GetRequestInfo(requestID, out memberName, out memberDomain, out memberDN, out groupName, out groupDomain);
@@ -746,27 +746,27 @@ namespace Alvoza
              Group group = new Group(groupName, groupDomain, requestorUserObject);  
                           
             string verb = null;
-            string theungerund = null;
+            string participle = null;
             if (type == RequestType.Join)
             {
                 retVal = AddMemberToGroup(memberDN, "user", group);
                 verb = "join";
-                theungerund = "added to";                
-                statusNumber = 28;
-                failureMessNum = 29;
+                participle = "added to";                
+                subjectId = NotificationMessages.JoinRequestApprovedSubject;
+                bodyId = NotificationMessages.JoinRequestApprovedBody;
             }
             else if (type == RequestType.Remove)
             {
                 retVal = RemoveMemberFromGroup(memberDN, group);
                 verb = "leave";
-                theungerund = "removed from";               
-                statusNumber = 30;
-                failureMessNum = 31;
+                participle = "removed from";               
+                subjectId = NotificationMessages.RemoveRequestApprovedSubject;
+                bodyId = NotificationMessages.RemoveRequestApprovedBody;
             }
 
-            if (retVal == 3 ||
-                retVal == 25 ||
-                retVal == 18)
+            if (retVal == (int)MessageId.MemberAdded ||
+                retVal == (int)MessageId.GroupMemberAdded ||
+                retVal == (int)MessageId.MemberRemoved)
             {                
                 // Save the info about when we changed this group in the DcCache.
                 group.SaveDcCacheEntry(false);
@@ -789,7 +789,7 @@ namespace Alvoza
                 // This message is going to the owner of the group.  The owner does not
                 // have a pretty name, so that is missing from the message here.
                 //
-                body = "The member " + memberDomain + "\\" + memberDisplayName + " was " + theungerund +
+                body = "The member " + memberDomain + "\\" + memberDisplayName + " was " + participle +
                         " the group,  " + groupDomain + "\\" + groupName +
                         ", by " + requestorAccountName + ".";
 
@@ -802,7 +802,7 @@ namespace Alvoza
                 string NewURL = "http://" + UnsafeUtilities.GetAuthorityForUrl() + httpRequest.ApplicationPath + "/GroupManager/LogDetails.aspx?Id=" + logId.ToString();
                                                 
                 
-                group.NotifyOwnerAndCoOwners(statusNumber, failureMessNum, memberDomain + "\\" + memberDisplayName, NewURL);
+                group.NotifyOwnerAndCoOwners(subjectId, bodyId, memberDomain + "\\" + memberDisplayName, NewURL);
 
                 // Clean out the request table for this request
                 DeleteRequest(requestID);        
@@ -850,25 +850,25 @@ namespace Alvoza
                 Utilities.ParseAccountName(accountName, out userName, out domain);
 
                 // The LINQ stuff will have a cached DC and they are bound explicitly to that DC.
-                string v = null;
+                string ldapPath = null;
                 if (cachedDC == null) 
                 {
                     string domainToBind = UnsafeUtilities.GetFQDNDomainName(domain);
-                    v = "LDAP://" + domainToBind;
+                    ldapPath = "LDAP://" + domainToBind;
                 }
                 else
                 {
-                    v = "LDAP://" + cachedDC;
+                    ldapPath = "LDAP://" + cachedDC;
                 }
-                DirectoryEntry root = new DirectoryEntry(v);
+                DirectoryEntry root = new DirectoryEntry(ldapPath);
                 string filter = "(sAMAccountName=" + EscapeLdapFilterValue(userName) + ")";
                 DirectorySearcher ds = new DirectorySearcher(root, filter);
-                SearchResult ory = ds.FindOne();
-                if (ory == null)
+                SearchResult result = ds.FindOne();
+                if (result == null)
                 {
                     return null;
                 }
-                sidBytes = (byte[])ory.GetDirectoryEntry().Properties["objectSid"][0];
+                sidBytes = (byte[])result.GetDirectoryEntry().Properties["objectSid"][0];
             }
             return UnsafeUtilities.GetTextualSid(sidBytes);
         }
@@ -916,8 +916,7 @@ namespace Alvoza
                     return null;
                 }
             
-                byte[] sidBytes = new byte[128];
-                sidBytes = (byte[])entry.Properties["objectSid"][0];
+                byte[] sidBytes = (byte[])entry.Properties["objectSid"][0];
                 sid = UnsafeUtilities.GetTextualSid(sidBytes);
             }
             catch (Exception)
@@ -951,8 +950,7 @@ namespace Alvoza
                     foreach (object member in (IEnumerable)members)
                     {
                         DirectoryEntry adEntry = new DirectoryEntry(member);
-                        byte[] sidBytes = new byte[128];
-                        sidBytes = (byte[])adEntry.Properties["objectSid"][0];
+                        byte[] sidBytes = (byte[])adEntry.Properties["objectSid"][0];
                         sid = UnsafeUtilities.GetTextualSid(sidBytes);
                         sidNames.Add(sid);
                     }
@@ -1023,11 +1021,11 @@ namespace Alvoza
                 filter = filter + ")";
 
                 DirectorySearcher ds = new DirectorySearcher(root, filter);
-                SearchResult ory = null;
+                SearchResult result = null;
                 try
                 {
-                    ory = ds.FindOne();
-                    if (null == ory)
+                    result = ds.FindOne();
+                    if (null == result)
                     {
                         return false;
                     }
@@ -1042,7 +1040,7 @@ namespace Alvoza
                     return false;
                 }                
                 
-                groupName = (string)ory.GetDirectoryEntry().Properties["sAMAccountName"][0];
+                groupName = (string)result.GetDirectoryEntry().Properties["sAMAccountName"][0];
                 groupDomain = theDomain;
                 return true;
             }
@@ -1085,10 +1083,10 @@ namespace Alvoza
             DirectoryEntry root = GetDirectoryEntryFromDomainFlatName(objectDomain);
             string filter = "(&(|(objectClass=group)(objectClass=user))(sAMAccountName=" + EscapeLdapFilterValue(objectName) + "))";
             DirectorySearcher ds = new DirectorySearcher(root, filter);
-            SearchResult ory = null;
+            SearchResult result = null;
             try
             {
-                ory = ds.FindOne();
+                result = ds.FindOne();
             }
             // 0x8007203A happens if the domain of the group owner is down
             // and we are LDAP BINDing.  I am pretty sure this type of bug
@@ -1103,14 +1101,14 @@ namespace Alvoza
                 throw e;
             }
             
-            if (ory == null)
+            if (result == null)
             {
                 return null;
             }
             
-            if (ory.GetDirectoryEntry().Properties.Contains("mail"))
+            if (result.GetDirectoryEntry().Properties.Contains("mail"))
             {
-                return (string)ory.GetDirectoryEntry().Properties["mail"][0];
+                return (string)result.GetDirectoryEntry().Properties["mail"][0];
             }
             else
             {
@@ -1208,10 +1206,10 @@ namespace Alvoza
 
                 DirectoryEntry root = GetDirectoryEntryFromDomainFlatName(domain);
                 DirectorySearcher ds = new DirectorySearcher(root, filter);
-                SearchResult ory = null;
+                SearchResult result = null;
                 try
                 {
-                    ory = ds.FindOne();
+                    result = ds.FindOne();
                 }
                 catch (COMException e)
                 {
@@ -1225,7 +1223,7 @@ namespace Alvoza
                     }
                     throw e;
                 }
-                if (ory != null)
+                if (result != null)
                 {
                     return true;
                 }
@@ -1258,14 +1256,14 @@ namespace Alvoza
             }
 
             GroupType dlType = GroupType.DLGlobal;
-            string dlPrefix = null;;
+            string dlPrefix = null;
 
             GroupType sgType = GroupType.SGGlobal;
             string sgPrefix = null;
             
             bool fDisplayNameSameAsName = false;
             bool fEmailSameAsName = false;
-            int minLong = 0;
+            int minLength = 0;
             // This method populates the other inout parameters.
             int err = GetDomainCreateInfo(groupDomain,
                                                  out dlType,
@@ -1274,7 +1272,7 @@ namespace Alvoza
                                                  out sgPrefix,
                                                  out fDisplayNameSameAsName,
                                                  out fEmailSameAsName,
-                                                 out minLong);
+                                                 out minLength);
 
             if (err != 0)
             {
@@ -1324,7 +1322,7 @@ namespace Alvoza
             
             group.DisplayNameSameAsName = fDisplayNameSameAsName;
             group.EmailSameAsName = fEmailSameAsName;
-            group.MinimumNameLength = minLong;
+            group.MinimumNameLength = minLength;
             
             return group;
         }
@@ -1387,10 +1385,10 @@ namespace Alvoza
             string dom = UnsafeUtilities.GetFQDNDomainName(domain);
             string filter = "(&(objectClass=domain)(distinguishedName=" + EscapeLdapFilterValue(dom) + "))";
             DirectorySearcher ds = new DirectorySearcher(root, filter);
-            SearchResult ory = null;
+            SearchResult result = null;
             try
             {
-                ory = ds.FindOne();
+                result = ds.FindOne();
             }
             catch (COMException e)
             {
@@ -1404,9 +1402,9 @@ namespace Alvoza
                     return false;
                 }
             }
-            if (ory != null)
+            if (result != null)
             {
-                int nTMode = (int) ory.GetDirectoryEntry().Properties["nTMixedDomain"][0];
+                int nTMode = (int) result.GetDirectoryEntry().Properties["nTMixedDomain"][0];
                 if (1 == nTMode)
                 {
                     fMixedDomain = true;
@@ -1825,8 +1823,8 @@ namespace Alvoza
         public static DirectoryEntry GetDirectoryEntryFromDomainFlatName(string flatName)
         {
             string dom = UnsafeUtilities.GetFQDNDomainName(flatName);
-            string v = "LDAP://" + dom;
-            DirectoryEntry root = new DirectoryEntry(v);
+            string ldapPath = "LDAP://" + dom;
+            DirectoryEntry root = new DirectoryEntry(ldapPath);
             return root;
         }
         
@@ -1835,11 +1833,11 @@ namespace Alvoza
         {
             try
             {
-                RegistryKey parents = Registry.LocalMachine.CreateSubKey("Software");
-                RegistryKey children = parents.CreateSubKey("Alvoza");
-                RegistryKey childrenchildren = children.CreateSubKey("GMP");
+                RegistryKey softwareKey = Registry.LocalMachine.CreateSubKey("Software");
+                RegistryKey alvozaKey = softwareKey.CreateSubKey("Alvoza");
+                RegistryKey gmpKey = alvozaKey.CreateSubKey("GMP");
 
-                string defUser = (string)childrenchildren.GetValue("LogFilter");
+                string defUser = (string)gmpKey.GetValue("LogFilter");
                 if (defUser.Equals(accountName, StringComparison.InvariantCultureIgnoreCase))
                 {
                     return true;
@@ -1890,7 +1888,7 @@ namespace Alvoza
         {
             
             string[] roles = null;
-            string goods = "user = " + userName;
+            string message = "user = " + userName;
 
             S4URoleProvider theRoleProvider = new S4URoleProvider();
 
@@ -1898,10 +1896,10 @@ namespace Alvoza
 
             for (int i = 0; i < roles.Length; i++)
             {
-                goods = goods + "\nRole " + i + " - " + roles[i];
+                message = message + "\nRole " + i + " - " + roles[i];
             }
 
-            ErrorLog.AddErrorLog("ShowRolesForUserInErrorLog", goods);
+            ErrorLog.AddErrorLog("ShowRolesForUserInErrorLog", message);
         }
 
     }
