@@ -215,7 +215,7 @@ namespace Alvoza
                 coOwnerRights = (CoOwnerRights)(sqlReader.GetInt32(2));
                 // Bit 0 of Flags means members may remove themselves. Example: Flags 2 clears it
                 // and gives false.
-                if (0 == (sqlReader.GetInt32(3) & 1))
+                if (0 == (sqlReader.GetInt32(3) & (int)GroupFlags.AllowMembersToRemove))
                 {
                     allowMembersToRemove = false;
                 }
@@ -235,13 +235,13 @@ namespace Alvoza
                 // Bit 0 of Additional is "no groups as members" and bit 1 is "hide the option to
                 // disallow requests". Example: 3 sets both. The column is read as a 64-bit
                 // integer.
-                long additional = 1;
+                long additional = (int)GlobalAdditionalFlags.NO_GROUPS_AS_MEMBERS_BIT;
                 if (additional == (sqlReader.GetInt64(7) & additional))
                 {
                     noGroupsAsMembers = true;
                 }
 
-                additional = 2;
+                additional = (int)GlobalAdditionalFlags.DONT_SHOW_OPTION_TO_DISALLOW_REQUESTS_BIT;
                 if (additional == (sqlReader.GetInt64(7) & additional))
                 {
                     dontShowOptionToDisallowRequests = true;
@@ -257,7 +257,7 @@ namespace Alvoza
                     removeIllegalEmailCharacters = true;
                     // Only the value 1 keeps character removal on; any other stored number turns
                     // it off.
-                    if ((int)1 != sqlReader.GetInt32(10))
+                    if (1 != sqlReader.GetInt32(10))
                     {
                         removeIllegalEmailCharacters = false;
                     }
@@ -484,23 +484,23 @@ namespace Alvoza
 
             if (true == noGroupsAsMembers)
             {
-                additional |= 1;
+                additional |= (int)GlobalAdditionalFlags.NO_GROUPS_AS_MEMBERS_BIT;
             }
             else
             {
-                // Clearing a bit of 0 changes nothing; this branch and the one at 756 are no-ops
-                // in the current flow.
-                long mask = 1;
+                // Clearing a bit of 0 changes nothing; this branch and the one below are no-ops in
+                // the current flow.
+                long mask = (int)GlobalAdditionalFlags.NO_GROUPS_AS_MEMBERS_BIT;
                 additional &= ~mask;
             }
 
             if (true == dontShowOptionToDisallowRequests)
             {
-                additional |= 2;
+                additional |= (int)GlobalAdditionalFlags.DONT_SHOW_OPTION_TO_DISALLOW_REQUESTS_BIT;
             }
             else
             {
-                long mask = 2;
+                long mask = (int)GlobalAdditionalFlags.DONT_SHOW_OPTION_TO_DISALLOW_REQUESTS_BIT;
                 additional &= ~mask;
             }
 

@@ -63,13 +63,12 @@ namespace Alvoza
         DLGlobal = 2,
         DLUniversal = 8,
         /// <summary>
-        /// Built-in (1) and domain local (4) scope bits together with the security bit; unchecked
-        /// is needed because the value only fits as a negative int.
+        /// Built-in (1) and domain local (4) scope bits together with the security bit.
         /// </summary>
-        SGBuiltIn = unchecked((int)-2147483643),
-        SGDomainLocal = unchecked((int)-2147483644),
-        SGGlobal = unchecked((int)-2147483646),
-        SGUniversal = unchecked((int)-2147483640),
+        SGBuiltIn = -2147483643,
+        SGDomainLocal = -2147483644,
+        SGGlobal = -2147483646,
+        SGUniversal = -2147483640,
     }
 
     public enum DeliveryReport

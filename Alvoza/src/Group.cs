@@ -275,7 +275,7 @@ namespace Alvoza
 			string query =
 				"(&(objectCategory=group)(objectClass=group)" +
 				"(|(sAMAccountName=" + safeGroupName + ")(name=" + safeGroupName + ")))";
-			string ldap1;
+			string ldapPath;
 			DirectoryEntry adGroup = null;
 			DirectorySearcher searcher = null;
 			SearchResult result = null;
@@ -284,28 +284,28 @@ namespace Alvoza
 			int flags = Config.GetDomainFlags(_Domain);
 			// When bit 0x1 is set in the domain flags, the search is limited to the configured
 			// group OUs instead of the whole domain.
-			if ((flags & 0x1) != 0)
+			if ((flags & (int)DomainFlags.RestrictManagement) != 0)
 			{
-				string uString = Config.GetGroupOU(_Domain, GroupType.SGUniversal);
-				string dlu = Config.GetGroupOU(_Domain, GroupType.DLUniversal);
+				string sgOU = Config.GetGroupOU(_Domain, GroupType.SGUniversal);
+				string dlOU = Config.GetGroupOU(_Domain, GroupType.DLUniversal);
 				string ou = null;
 				// When both group types share one OU it is searched once. Otherwise the DL OU is
 				// searched first and the SG OU only if nothing is found.
-				if (uString != null && uString.Equals(dlu, StringComparison.InvariantCultureIgnoreCase))
+				if (sgOU != null && sgOU.Equals(dlOU, StringComparison.InvariantCultureIgnoreCase))
 				{
-					ou = Utilities.GetObjectDN(uString, _Domain, "organizationalUnit");
-					ldap1 = "LDAP://" + _DomainController + "/" + ou;
-					adGroup = new DirectoryEntry(ldap1);
+					ou = Utilities.GetObjectDN(sgOU, _Domain, "organizationalUnit");
+					ldapPath = "LDAP://" + _DomainController + "/" + ou;
+					adGroup = new DirectoryEntry(ldapPath);
 					searcher = new DirectorySearcher(adGroup, query);
 					result = searcher.FindOne();
 				}
 				else
 				{
-					if (dlu != null && "" != dlu)
+					if (dlOU != null && "" != dlOU)
 					{
-						ou = Utilities.GetObjectDN(dlu, _Domain, "organizationalUnit");
-						ldap1 = "LDAP://" + _DomainController + "/" + ou;
-						adGroup = new DirectoryEntry(ldap1);
+						ou = Utilities.GetObjectDN(dlOU, _Domain, "organizationalUnit");
+						ldapPath = "LDAP://" + _DomainController + "/" + ou;
+						adGroup = new DirectoryEntry(ldapPath);
 						searcher = new DirectorySearcher(adGroup, query);
 						result = searcher.FindOne();
 					}
@@ -313,11 +313,11 @@ namespace Alvoza
 						result = null;
 					if (result == null)
 					{
-						if (uString != null && "" != uString)
+						if (sgOU != null && "" != sgOU)
 						{
-							ou = Utilities.GetObjectDN(uString, _Domain, "organizationalUnit");
-							ldap1 = "LDAP://" + _DomainController + "/" + ou;
-							adGroup = new DirectoryEntry(ldap1);
+							ou = Utilities.GetObjectDN(sgOU, _Domain, "organizationalUnit");
+							ldapPath = "LDAP://" + _DomainController + "/" + ou;
+							adGroup = new DirectoryEntry(ldapPath);
 							searcher = new DirectorySearcher(adGroup, query);
 							result = searcher.FindOne();
 						}
@@ -326,8 +326,8 @@ namespace Alvoza
 			}
 			else
 			{
-				ldap1 = "LDAP://" + _DomainController;
-				adGroup = new DirectoryEntry(ldap1);
+				ldapPath = "LDAP://" + _DomainController;
+				adGroup = new DirectoryEntry(ldapPath);
 				searcher = new DirectorySearcher(adGroup, query);
 				result = searcher.FindOne();
 			}
@@ -405,11 +405,11 @@ namespace Alvoza
 				// Flags bit 0x1 set means members may request removal. Bit 0x2 is inverted: set
 				// means owners are NOT notified. Flags 3 therefore means removal allowed with no
 				// notification.
-				if ((reader.GetInt32(3) & 0x00000001) == 0)
+				if ((reader.GetInt32(3) & (int)GroupFlags.AllowMembersToRemove) == 0)
 					_fAllowMembersToRemove = false;
 				else
 					_fAllowMembersToRemove = true;
-				if ((reader.GetInt32(3) & 0x00000002) == 0)
+				if ((reader.GetInt32(3) & (int)GroupFlags.TurnOffMembershipChangeNotifications) == 0)
 					_fNotifyOwnersOfMembershipChanges = true;
 				else
 					_fNotifyOwnersOfMembershipChanges = false;
@@ -431,9 +431,9 @@ namespace Alvoza
 				// defaults read by GetDefaultConfig. AllowOutlookModify is not written here.
 				int flags = 0;
 				if (_fAllowMembersToRemove)
-					flags |= 0x00000001;
+					flags |= (int)GroupFlags.AllowMembersToRemove;
 				if (!_fNotifyOwnersOfMembershipChanges)
-					flags |= 0x00000002;
+					flags |= (int)GroupFlags.TurnOffMembershipChangeNotifications;
 				int editMode = (int)_EditMode;
 				int coOwnerRights = (int)_CoOwnerRights;
 				string insertCommand =
@@ -485,7 +485,7 @@ namespace Alvoza
 			// Log the addition
 			if (fInserted)
 			{
-				long id = (long)0;
+				long id = 0;
 
 				// Clean-out the entry for this group from the recently deleted table
 				// if it exists.  We don't want people to be able to up a group
@@ -733,11 +733,7 @@ namespace Alvoza
 		public string Description
 		{
 			get { return _Description; }
-			set
-			{
-				string desc = value;
-				this._Description = desc;
-			}
+			set { _Description = value; }
 		}
 		public string Domain
 		{
@@ -964,9 +960,9 @@ namespace Alvoza
 					rsConfig.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.Admin", out warning);
 					Runspace rs = RunspaceFactory.CreateRunspace(rsConfig);
 					rs.Open();
-					Pipeline pip1 = rs.CreatePipeline();
+					Pipeline pipeline = rs.CreatePipeline();
 					Command cmd = new Command("Set-DistributionGroup");
-					pip1.Commands.Add(cmd);
+					pipeline.Commands.Add(cmd);
 					CommandParameter param1 = new CommandParameter("Identity", _Name);
 					cmd.Parameters.Add(param1);
 					CommandParameter param2 = new CommandParameter("WindowsEmailAddress", this.Email + this._EmailSuffix);
@@ -990,7 +986,7 @@ namespace Alvoza
 							fqNameOfMachine);
 						cmd.Parameters.Add(param4);
 					}
-					pip1.Invoke();
+					pipeline.Invoke();
 					fRetVal = true;
 				}
 				else
@@ -1129,15 +1125,15 @@ namespace Alvoza
 
 				// Database rows are keyed as "DOMAIN\SID", for example "CORP\S-1-5-21-...-1234".
 				// The same key is used in dbo.Groups, dbo.CoOwners, dbo.Requests and the DC cache.
-				string groupSidKey2 = _Domain + "\\" + _GroupSid;
+				string groupSidKey = _Domain + "\\" + _GroupSid;
 				GMPDBConnection connection = new GMPDBConnection("Save 1");
 				int editMode = (int)_EditMode;
 				int coOwnerRights = (int)_CoOwnerRights;
 				int flags = 0;
 				if (_fAllowMembersToRemove)
-					flags |= 0x00000001;
+					flags |= (int)GroupFlags.AllowMembersToRemove;
 				if (!_fNotifyOwnersOfMembershipChanges)
-					flags |= 0x00000002;
+					flags |= (int)GroupFlags.TurnOffMembershipChangeNotifications;
 				int allowOutlook = 0;
 				if (_AllowManageWithOutlook)
 					allowOutlook = 1;
@@ -1145,7 +1141,7 @@ namespace Alvoza
 					"INSERT dbo.Groups (GroupSid, EditMode, Description, CoOwnerRights, Flags, AllowOutlookModify) VALUES (" +
 					"@GroupSid, @EditMode, @Description, @CoOwnerRights, @Flags, @AllowOutlookModify)";
 				SqlCommand sqlInsertCommand = new SqlCommand(insertCommand, connection.Connection);
-				sqlInsertCommand.Parameters.AddWithValue("@GroupSid", groupSidKey2);
+				sqlInsertCommand.Parameters.AddWithValue("@GroupSid", groupSidKey);
 				sqlInsertCommand.Parameters.AddWithValue("@EditMode", editMode);
 				sqlInsertCommand.Parameters.AddWithValue("@Description", _Description ?? String.Empty);
 				sqlInsertCommand.Parameters.AddWithValue("@CoOwnerRights", coOwnerRights);
@@ -1167,7 +1163,7 @@ namespace Alvoza
 				// We use the username which exists in the session because we are
 				// still allowed to redirect (and error out) if something goes
 				// wrong (such as exceeding the SACL for the current user).
-				long Id = (long)0;
+				long Id = 0;
 				LogEntry.AddLogEntry(
 					this._AccountName, this._User.Name, this._User.Domain,
 					this._User.Name, this._User.Domain, actionDescLog,
@@ -1341,9 +1337,9 @@ namespace Alvoza
 				int coOwnerRights = (int)_CoOwnerRights;
 				int flags = 0;
 				if (_fAllowMembersToRemove)
-					flags |= 0x00000001;
+					flags |= (int)GroupFlags.AllowMembersToRemove;
 				if (!_fNotifyOwnersOfMembershipChanges)
-					flags |= 0x00000002;
+					flags |= (int)GroupFlags.TurnOffMembershipChangeNotifications;
 				int allowOutlook = 0;
 				if (_AllowManageWithOutlook)
 					allowOutlook = 1;
@@ -1372,7 +1368,7 @@ namespace Alvoza
 					GetSnapshot() +
 					"\n\nThe group information prior to the change follows:\n" +
 					this._Snapshot + "\n";
-				long Id = (long)0;
+				long Id = 0;
 				LogEntry.AddLogEntry(
 					this._AccountName, this._User.Name, this._User.Domain,
 					this._User.Name, this._User.Domain, actionDesc,
@@ -1447,7 +1443,7 @@ namespace Alvoza
 			_IsCoOwner = false;
 
 			string sidNewOwner = Utilities.GetTextualSidFromAccountName(newOwnerDomain + "\\" + newOwnerName);
-			long logEntryID = (long)0;
+			long logEntryID = 0;
 			LogEntry.AddLogEntry(
 				this._Domain + "\\" + this._GroupSid, sidNewOwner, this._User.SID,
 				"", LogEntryActionType.ChangedOwner, out logEntryID);
@@ -1553,7 +1549,7 @@ namespace Alvoza
 			if (email == null)
 			{
 				string logEntry = ErrorLog.GetErrorMessage(
-					"An email notification was unable to be sent to the owners and co-owners of the group, <group>, because no email addresses were found.",
+					ErrorLog.NoEmailForOwnerAndCoOwner,
 					this._Domain + "\\" + this._Name);
 				logEntry = logEntry + "\n\n" + body;
 				ErrorLog.AddErrorLog("No Email", logEntry);
@@ -1649,7 +1645,7 @@ namespace Alvoza
 			string memberDomainToBeAdded,
 			string businessJustification)
 		{
-			long requestId = (long)0;
+			long requestId = 0;
 			int messageId = 0;
 			messageId = Utilities.AddRequest(
 				memberNameToBeAdded, memberDomainToBeAdded, this._AccountName, this._Type,
@@ -1659,7 +1655,7 @@ namespace Alvoza
 			// recorded.
 			if (messageId == (int)MessageId.JoinRequestAdded)
 			{
-				long logEntryID = (long)0;
+				long logEntryID = 0;
 				LogEntry.AddLogEntry(
 					this._AccountName, memberNameToBeAdded, memberDomainToBeAdded,
 					requestorName, requestorDomain, businessJustification,
@@ -1682,7 +1678,7 @@ namespace Alvoza
 			string memberDomainToBeRemoved,
 			string businessJustification)
 		{
-			long requestId = (long)0;
+			long requestId = 0;
 			int messageId = 0;
 			messageId = Utilities.AddRequest(
 				memberNameToBeRemoved, memberDomainToBeRemoved, this._AccountName, this._Type,
@@ -1690,7 +1686,7 @@ namespace Alvoza
 				RequestType.Remove, out requestId);
 			if (messageId == (int)MessageId.RemoveRequestAdded)
 			{
-				long logEntryID = (long)0;
+				long logEntryID = 0;
 				LogEntry.AddLogEntry(
 					this._AccountName, memberNameToBeRemoved, memberDomainToBeRemoved,
 					requestorName, requestorDomain, businessJustification,
@@ -1784,7 +1780,7 @@ namespace Alvoza
 			// Quotes are doubled before logging, the same as for the snapshot text. The e-mail
 			// body below uses the unescaped summary.
 			string actionDesc = addedSummary.Replace("'", "''");
-			long logEntryID = (long)0;
+			long logEntryID = 0;
 			LogEntry.AddLogEntry(
 				this._AccountName, this._User.Name, this._User.Domain,
 				this._User.Name, this._User.Domain, actionDesc,
@@ -1849,7 +1845,7 @@ namespace Alvoza
 						" was added to the group, " + this._Domain + "\\" + this._Name +
 						", by " + this._User.Domain + "\\" + this._User.Name + ".";
 					string safeActionDesc = actionDesc.Replace("'", "''");
-					long logEntryID = (long)0;
+					long logEntryID = 0;
 					LogEntry.AddLogEntry(
 						this._AccountName, memberNameToBeAdded, memberDomainToBeAdded,
 						this._User.Name, this._User.Domain, safeActionDesc,
@@ -1932,7 +1928,7 @@ namespace Alvoza
 
 			string summary = addedSummary + notAddedSummary;
 			string actionDesc = summary.Replace("'", "''");
-			long logEntryID = (long)0;
+			long logEntryID = 0;
 			LogEntry.AddLogEntry(
 				this._AccountName, sourceGroupName, sourceGroupDomain,
 				this._User.Name, this._User.Domain, actionDesc,
@@ -2015,7 +2011,7 @@ namespace Alvoza
 				messageId = (int)MessageId.MembersRemoved;
 
 			string actionDesc = removedSummary.Replace("'", "''");
-			long logEntryID = (long)0;
+			long logEntryID = 0;
 			LogEntry.AddLogEntry(
 				this._AccountName, this._User.Name, this._User.Domain,
 				this._User.Name, this._User.Domain, actionDesc,
@@ -2068,7 +2064,7 @@ namespace Alvoza
 						" was removed from the group, " + this._Domain + "\\" + this._Name +
 						", by " + this._User.Domain + "\\" + this._User.Name + ".";
 					string safeActionDesc = actionDesc.Replace("'", "''");
-					long logEntryID = (long)0;
+					long logEntryID = 0;
 					LogEntry.AddLogEntry(
 						this._AccountName, memberNameToBeRemoved, memberDomainToBeRemoved,
 						this._User.Name, this._User.Domain, safeActionDesc,
@@ -2225,14 +2221,14 @@ namespace Alvoza
 				// Trailing spaces are dropped before any check, so "Sales  " is validated and
 				// saved as "Sales".
 				this._Name = this._Name.TrimEnd(' ');
-				int lenth = this._Name.Length;
+				int length = this._Name.Length;
 				if (this._Prefix != null)
 				{
 					// The prefix is not counted toward the minimum length. For example, prefix
 					// "DL-" and name "DL-Sales" give a length of 5. This assumes the name is at
 					// least as long as the prefix, or Remove throws.
 					string nameMinusPrefix = this._Name.Remove(0, _Prefix.Length);
-					lenth = nameMinusPrefix.Length;
+					length = nameMinusPrefix.Length;
 				}
 
 				char[] badNameChars = new char[16];
@@ -2280,7 +2276,7 @@ namespace Alvoza
 					return false;
 				}
 				// The length checked here excludes the prefix when one is set.
-				if (_MinimumNameLength > lenth)
+				if (_MinimumNameLength > length)
 				{
 					messageId = (int)MessageId.MinimumNameLength;
 					return false;
@@ -2309,7 +2305,7 @@ namespace Alvoza
 
 		private static void DeleteRecentlyDeletedEntry(string accountName)
 		{
-			long Id = (long)0;
+			long Id = 0;
 			GMPDBConnection connection = new GMPDBConnection("DeleteRecentlyDeletedEntry");
 			DeleteExpiredRecentlyDeletedEntries(connection);
 			string query =
@@ -2323,7 +2319,7 @@ namespace Alvoza
 				// stays 0, and DeletedId 0 is excluded by the query, so nothing is deleted.
 				if (accountName.Equals(nameAccount, StringComparison.InvariantCultureIgnoreCase))
 				{
-					Id = (long)reader.GetInt64(1);
+					Id = reader.GetInt64(1);
 					break;
 				}
 			}
@@ -2392,7 +2388,7 @@ namespace Alvoza
 			adGroupToDelete.DeleteTree();
 			this.SaveRecentlyDeletedEntry();
 
-			long logEntryID = (long)0;
+			long logEntryID = 0;
 			LogEntry.AddGroupDeleteLogEntry(
 				safeSid, this._Domain + "\\" + this._Name, sidSubject,
 				sidSubject, "", LogEntryActionType.DeleteGroup, out logEntryID);
@@ -2526,9 +2522,9 @@ namespace Alvoza
 				return false;
 			string safeGroupSid = groupSid.Replace("'", "''");
 			GMPDBConnection connection = new GMPDBConnection("GetGroupFlags");
-			string cmd2 =
+			string query =
 				"SELECT Flags FROM dbo.Groups WHERE (GroupSid = '" + safeGroupSid + "');";
-			SqlCommand sqlCommand = new SqlCommand(cmd2, connection.Connection);
+			SqlCommand sqlCommand = new SqlCommand(query, connection.Connection);
 			SqlDataReader reader = sqlCommand.ExecuteReader();
 			if (reader.Read())
 			{
