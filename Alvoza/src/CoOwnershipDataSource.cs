@@ -50,7 +50,7 @@ namespace Alvoza
                     string accntName = null;
                     string dmn = null;
                     Utilities.ParseAccountName(accnt, out accntName, out dmn);
-                    string grpName = null;
+                    string typeName = null;
                     DirectoryEntry dmnEntry = Utilities.GetDirectoryEntryFromDomainFlatName(dmn);
                     // The escaping keeps characters such as '*' or ')' in an account name from
                     // changing the LDAP filter. Only the first match is used.
@@ -68,16 +68,16 @@ namespace Alvoza
                             GroupType gt = (GroupType)theResult.GetDirectoryEntry().Properties["groupType"][0];
                             if (GroupType.DLDomainLocal == gt || GroupType.DLGlobal == gt || GroupType.DLUniversal == gt)
                             {
-                                grpName = "Distribution List";
+                                typeName = "Distribution List";
                             }
                             else
                             {
-                                grpName = "Security Group";
+                                typeName = "Security Group";
                             }
                         }
                         else
                         {
-                            grpName = "User";
+                            typeName = "User";
                         }
 
                         // The display name is looked up from the DOMAIN\account form built from
@@ -85,7 +85,7 @@ namespace Alvoza
                         dRow[0] = Utilities.GetCommonNameFromAccountName(dmn + @"\" + accntName);
                         dRow[1] = accntName;
                         dRow[2] = dmn;
-                        dRow[3] = grpName;
+                        dRow[3] = typeName;
                         dt.Rows.Add(dRow);
                     }
                 }

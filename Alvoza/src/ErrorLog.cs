@@ -153,7 +153,7 @@ namespace Alvoza
             HttpResponse response)
         {
             string error = "Exception was thrown while page accessed as - " + userDomain +
-                @"\" + userName + @"" + "\n\n" + ex.ToString();
+                @"\" + userName + "\n\n" + ex.ToString();
 
             try
             {

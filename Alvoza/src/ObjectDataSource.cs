@@ -236,7 +236,7 @@ namespace Alvoza
                 Config.GetSearchExclusionOUs();
             StringCollection domainsToSearch = null;
             string nameFilter = null;
-            int mailEnabled = unchecked((int)0x80000005);
+            int sgBuiltIn = (int)GroupType.SGBuiltIn;
 
             // Figure out what domain to filter depending on the 
             // group search string and the type of group we're
@@ -291,12 +291,12 @@ namespace Alvoza
                     group.Type == GroupType.DLGlobal ||
                     group.Type == GroupType.DLUniversal)
                 {
-                    int dlDomainOnly = 4;
-                    int dlGlobalOnly = 2;
-                    int dlUniversalOnly = 8;
+                    int dlDomainOnly = (int)GroupType.DLDomainLocal;
+                    int dlGlobalOnly = (int)GroupType.DLGlobal;
+                    int dlUniversalOnly = (int)GroupType.DLUniversal;
 
                     filter = "(&(objectClass=group)(objectCategory=group)" +
-                        "(!groupType=" + mailEnabled.ToString() +
+                        "(!groupType=" + sgBuiltIn.ToString() +
                         ")(|(groupType=" + dlDomainOnly.ToString() +
                         ")(groupType=" + dlGlobalOnly.ToString() +
                         ")(groupType=" + dlUniversalOnly.ToString() +
@@ -308,38 +308,38 @@ namespace Alvoza
                 else if (group.Type == GroupType.SGBuiltIn ||
                     group.Type == GroupType.SGDomainLocal)
                 {
-                    // When searching the target group's own domain, the sgBuiltin value used in
-                    // the other branch is not excluded.
+                    // When searching the target group's own domain, the sgDomainLocal value used in the
+                    // other branch is not excluded.
                     if (currentFlatDomain.Equals(
                         groupDomain,
                         StringComparison.InvariantCultureIgnoreCase))
                     {
-                        int sgDomainOnly = 4;
-                        int sgGlobalOnly = 2;
-                        int sgUniversalOnly = 8;
+                        int dlDomainOnly = (int)GroupType.DLDomainLocal;
+                        int dlGlobalOnly = (int)GroupType.DLGlobal;
+                        int dlUniversalOnly = (int)GroupType.DLUniversal;
 
                         filter = "(&(objectClass=group)(objectCategory=group)" +
-                        "(!groupType=" + mailEnabled.ToString() +
-                        ")(!groupType=" + sgDomainOnly.ToString() +
-                        ")(!groupType=" + sgGlobalOnly.ToString() +
-                        ")(!groupType=" + sgUniversalOnly.ToString() +
+                        "(!groupType=" + sgBuiltIn.ToString() +
+                        ")(!groupType=" + dlDomainOnly.ToString() +
+                        ")(!groupType=" + dlGlobalOnly.ToString() +
+                        ")(!groupType=" + dlUniversalOnly.ToString() +
                         ")(|(name=" + nameFilter +
                         ")(sAMAccountName=" + nameFilter +
                         ")(displayName=" + nameFilter + ")))";
                     }
                     else
                     {
-                        int sgBuiltin = unchecked((int)0x80000004);
-                        int sgDomainOnly = 4;
-                        int sgGlobalOnly = 2;
-                        int sgUniversalOnly = 8;
+                        int sgDomainLocal = (int)GroupType.SGDomainLocal;
+                        int dlDomainOnly = (int)GroupType.DLDomainLocal;
+                        int dlGlobalOnly = (int)GroupType.DLGlobal;
+                        int dlUniversalOnly = (int)GroupType.DLUniversal;
 
                         filter = "(&(objectClass=group)(objectCategory=group)" +
-                    "(!groupType=" + mailEnabled.ToString() +
-                    ")(!groupType=" + sgBuiltin.ToString() +
-                    ")(!groupType=" + sgDomainOnly.ToString() +
-                    ")(!groupType=" + sgGlobalOnly.ToString() +
-                    ")(!groupType=" + sgUniversalOnly.ToString() +
+                    "(!groupType=" + sgBuiltIn.ToString() +
+                    ")(!groupType=" + sgDomainLocal.ToString() +
+                    ")(!groupType=" + dlDomainOnly.ToString() +
+                    ")(!groupType=" + dlGlobalOnly.ToString() +
+                    ")(!groupType=" + dlUniversalOnly.ToString() +
                     ")(|(name=" + nameFilter +
                     ")(sAMAccountName=" + nameFilter +
                     ")(displayName=" + nameFilter + ")))";
@@ -347,9 +347,9 @@ namespace Alvoza
                 }
                 else if (group.Type == GroupType.SGGlobal)
                 {
-                    int sgGlobal = unchecked((int)0x80000002);
+                    int sgGlobal = (int)GroupType.SGGlobal;
                     filter = "(&(objectClass=group)(objectCategory=group)" +
-                        "(!groupType=" + mailEnabled.ToString() +
+                        "(!groupType=" + sgBuiltIn.ToString() +
                         ")(groupType=" + sgGlobal.ToString() +
                         ")(|(name=" + nameFilter +
                         ")(sAMAccountName=" + nameFilter +
@@ -357,17 +357,17 @@ namespace Alvoza
                 }
                 else if (group.Type == GroupType.SGUniversal)
                 {
-                    int sgBuiltin = unchecked((int)0x80000004);
-                    int sgDomainOnly = 4;
-                    int sgGlobalOnly = 2;
-                    int sgUniversalOnly = 8;
+                    int sgDomainLocal = (int)GroupType.SGDomainLocal;
+                    int dlDomainOnly = (int)GroupType.DLDomainLocal;
+                    int dlGlobalOnly = (int)GroupType.DLGlobal;
+                    int dlUniversalOnly = (int)GroupType.DLUniversal;
 
                     filter = "(&(objectClass=group)(objectCategory=group)" +
-                    "(!groupType=" + mailEnabled.ToString() +
-                    ")(!groupType=" + sgBuiltin.ToString() +
-                    ")(!groupType=" + sgGlobalOnly.ToString() +
-                    ")(!groupType=" + sgDomainOnly.ToString() +
-                    ")(!groupType=" + sgUniversalOnly.ToString() +
+                    "(!groupType=" + sgBuiltIn.ToString() +
+                    ")(!groupType=" + sgDomainLocal.ToString() +
+                    ")(!groupType=" + dlGlobalOnly.ToString() +
+                    ")(!groupType=" + dlDomainOnly.ToString() +
+                    ")(!groupType=" + dlUniversalOnly.ToString() +
                     ")(|(name=" + nameFilter +
                     ")(sAMAccountName=" + nameFilter +
                     ")(displayName=" + nameFilter + ")))";

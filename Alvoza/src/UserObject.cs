@@ -103,7 +103,7 @@ namespace Alvoza
                 {
                     // The account is passed as "DOMAIN\name", the same form used for the SID
                     // lookup.
-                    this._CommonName = Utilities.GetCommonNameFromAccountName(@"" + this._Domain + @"\" + this._Name);
+                    this._CommonName = Utilities.GetCommonNameFromAccountName(this._Domain + @"\" + this._Name);
                 }
 
                 return this._CommonName;
@@ -159,7 +159,7 @@ namespace Alvoza
             {
                 if (this._SID == null)
                 {
-                    this._SID = Utilities.GetTextualSidFromAccountName(@"" + this._Domain + @"\" + this._Name);
+                    this._SID = Utilities.GetTextualSidFromAccountName(this._Domain + @"\" + this._Name);
                 }
 
                 return this._SID;
@@ -229,9 +229,8 @@ namespace Alvoza
 
             DirectoryEntry de = Utilities.GetDirectoryEntryFromDomainFlatName(domain);
 
-            // Same value as GroupType.SGDomainLocal; the filter matches domain local security
-            // groups and built-in groups.
-            int DOMAIN_LOCAL_SG = (int)-2147483644;
+            // The filter matches domain local security groups and built-in groups.
+            int DOMAIN_LOCAL_SG = (int)GroupType.SGDomainLocal;
 
             // The outer OR of member clauses is closed after the loop; with an empty collection it
             // stays "(|)", so callers pass at least one DN.
@@ -322,12 +321,12 @@ namespace Alvoza
                 LdapDirectoryIdentifier ldi = new LdapDirectoryIdentifier(dnsDomain);
                 LdapConnection lc = new LdapConnection(ldi);
 
-                SearchResponse Sresponse = (System.DirectoryServices.Protocols.SearchResponse)lc.SendRequest(sr);
+                SearchResponse response = (SearchResponse)lc.SendRequest(sr);
                 lc.Dispose();
 
                 // Only one entry is expected, since the search is base scope against the SID-bound
                 // DN.
-                SearchResultEntry sre = Sresponse.Entries[0];
+                SearchResultEntry sre = response.Entries[0];
 
                 DirectoryAttribute da = sre.Attributes["tokenGroupsGlobalAndUniversal"];
                 foreach (byte[] ba in da)

@@ -200,11 +200,11 @@ namespace ChangeOutlookSetting
                 }
                 DirectoryEntry entry = result.GetDirectoryEntry();
                 
-                string constOwnerDN = null;
+                string ownerDN = null;
                 // managedBy is single-valued, so only the first value is read.
                 if (entry.Properties.Contains("managedBy") == true)
                 {
-                    constOwnerDN = (string)entry.Properties["managedBy"][0];
+                    ownerDN = (string)entry.Properties["managedBy"][0];
                 }
                 // Groups without a mail attribute are skipped silently and counted as neither
                 // success nor failure.
@@ -215,7 +215,7 @@ namespace ChangeOutlookSetting
                     UpdateOutlookSettingOnGroup(groupSid, settingOn);
                     try
                     {
-                        UpdateGroupACL(entry, groupSid, constOwnerDN, settingOn);
+                        UpdateGroupACL(entry, groupSid, ownerDN, settingOn);
                     }
                     catch (Exception except)
                     {
