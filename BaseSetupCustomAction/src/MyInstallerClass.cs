@@ -188,8 +188,7 @@ namespace BaseSetupCustomAction
                 {
                     WriteInstallLogLine(sw, "Failure - Service account could NOT be verified. Username and/or Password likely incorrect.");
                     MessageBox.Show("Installation Failure : The service account username or password is incorrect, please re-install.");
-                    Exception ex = new Exception("Logonuser failed");
-                    throw ex;
+                    throw new Exception("Logonuser failed");
                 }
             }
             catch(Exception e)
@@ -592,7 +591,7 @@ namespace BaseSetupCustomAction
             base.Commit(savedState);
 
             String rawSiteId = Context.Parameters["SITE"];
-            rawSiteId = rawSiteId.Remove(0, 4); // Remove "IIS:/" from the temporary variable.
+            rawSiteId = rawSiteId.Remove(0, 4); // Remove "/LM/" from the temporary variable.
             String localVDirPath = rawSiteId + "/Root/" + Context.Parameters["VDIR"];
             String logVDirPath = "IIS://localhost/" + localVDirPath;
 

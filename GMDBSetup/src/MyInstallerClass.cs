@@ -131,14 +131,14 @@ namespace GMDBSetup
     {
       // CreateSubKey opens the key when it already exists, so repeated installs overwrite GMDBPATH
       // instead of failing. Writing under HKLM needs administrative rights.
-      RegistryKey rk1 = Registry.LocalMachine.CreateSubKey("Software");
-      RegistryKey rk2 = rk1.CreateSubKey("Alvoza");
-      RegistryKey rk3 = rk2.CreateSubKey("GMP");
+      RegistryKey softwareKey = Registry.LocalMachine.CreateSubKey("Software");
+      RegistryKey alvozaKey = softwareKey.CreateSubKey("Alvoza");
+      RegistryKey gmpKey = alvozaKey.CreateSubKey("GMP");
 
-      rk3.SetValue("GMDBPATH", location);
-      rk3.Close();
-      rk2.Close();
-      rk1.Close();
+      gmpKey.SetValue("GMDBPATH", location);
+      gmpKey.Close();
+      alvozaKey.Close();
+      softwareKey.Close();
     }
     /// <summary>
     /// GetDBLocation
@@ -148,11 +148,11 @@ namespace GMDBSetup
     {
       // This returns null when the key is missing, and the next line then throws; it relies on
       // SetDBLocation having run first.
-      RegistryKey rk =
+      RegistryKey gmpKey =
         Registry.LocalMachine.OpenSubKey(@"Software\Alvoza\GMP",
           RegistryKeyPermissionCheck.ReadSubTree);
 
-      return (string) rk.GetValue("GMDBPATH");
+      return (string) gmpKey.GetValue("GMDBPATH");
     }
     /// <summary>
     /// CreateRecentlyDeletedTable
@@ -170,8 +170,8 @@ namespace GMDBSetup
         "GroupAccountName nvarchar(385) NULL, " +
         "Expiration datetime DEFAULT GETDATE(), " +
         "Additional bigint DEFAULT 0)";
-      SqlCommand commandPR = new SqlCommand(sqlCommand, connection);
-      commandPR.ExecuteNonQuery();
+      SqlCommand command = new SqlCommand(sqlCommand, connection);
+      command.ExecuteNonQuery();
     }
     /// <summary>
     /// QuoteName - bracket quote an identifier for use in SQL
@@ -199,8 +199,8 @@ namespace GMDBSetup
       // Only the table and column names are quoted; dataType is inserted as raw SQL text, so
       // callers pass fixed literals only.
       string sqlCommand = "ALTER TABLE " + QuoteName(t.Name) + " ADD " + QuoteName(columnName) +" " + dataType;
-      SqlCommand commandPR = new SqlCommand(sqlCommand, connection);
-      commandPR.ExecuteNonQuery();
+      SqlCommand command = new SqlCommand(sqlCommand, connection);
+      command.ExecuteNonQuery();
       connection.Close();
     }
     /// <summary>
@@ -244,13 +244,13 @@ namespace GMDBSetup
       SqlConnection connection = new SqlConnection(connectString);
       connection.Open();
 
-      SqlCommand commandPR = new SqlCommand(creationString, connection);
+      SqlCommand command = new SqlCommand(creationString, connection);
 
       // Only "table already exists" (error 2714) is logged as already existing; any other
       // failure is passed on and stops the install.
       try
       {
-        commandPR.ExecuteNonQuery();
+        command.ExecuteNonQuery();
 
         WriteInstallLogLine(sw, "    InstallerCreateTable - table " + tableName + " created");
       }
@@ -353,7 +353,7 @@ namespace GMDBSetup
         SqlConnection connection = new SqlConnection(connectString);
         connection.Open();
 
-        SqlCommand commandPR = null;
+        SqlCommand command = null;
 
         // First create the tables
 
@@ -373,8 +373,8 @@ namespace GMDBSetup
           "SubmitDate datetime DEFAULT GETDATE(), " +
           "Additional bigint DEFAULT 0)";
 
-        commandPR = new SqlCommand(sqlCommand, connection);
-        commandPR.ExecuteNonQuery();
+        command = new SqlCommand(sqlCommand, connection);
+        command.ExecuteNonQuery();
 
         WriteInstallLogLine(sw, "    CreateGMDB - create CoOwners table");
 
@@ -386,8 +386,8 @@ namespace GMDBSetup
           "OwnerType int NOT NULL, " +
           "Additional bigint DEFAULT 0)";
 
-        commandPR = new SqlCommand(sqlCommand, connection);
-        commandPR.ExecuteNonQuery();
+        command = new SqlCommand(sqlCommand, connection);
+        command.ExecuteNonQuery();
 
         // logs
         WriteInstallLogLine(sw, "    CreateGMDB - create Logs table");
@@ -403,8 +403,8 @@ namespace GMDBSetup
           "ActionDate datetime DEFAULT GETDATE(), " +
           "Additional bigint DEFAULT 0)";
 
-        commandPR = new SqlCommand(sqlCommand, connection);
-        commandPR.ExecuteNonQuery();
+        command = new SqlCommand(sqlCommand, connection);
+        command.ExecuteNonQuery();
 
         // config
 
@@ -432,8 +432,8 @@ namespace GMDBSetup
           "ExchVersion int DEFAULT 0, " + 
           "Additional bigint DEFAULT 0)";
 
-        commandPR = new SqlCommand(sqlCommand, connection);
-        commandPR.ExecuteNonQuery();
+        command = new SqlCommand(sqlCommand, connection);
+        command.ExecuteNonQuery();
 
         // errors
         
@@ -447,8 +447,8 @@ namespace GMDBSetup
           "ErrorText nvarchar(2048) NOT NULL, " +
           "Additional bigint DEFAULT 0)";
 
-        commandPR = new SqlCommand(sqlCommand, connection);
-        commandPR.ExecuteNonQuery();
+        command = new SqlCommand(sqlCommand, connection);
+        command.ExecuteNonQuery();
 
         WriteInstallLogLine(sw, "    CreateGMDB - create DC Cache table");
 
@@ -464,8 +464,8 @@ namespace GMDBSetup
           "Expiration datetime DEFAULT GETDATE(), " +
           "Additional bigint DEFAULT 0)";
 
-        commandPR = new SqlCommand(sqlCommand, connection);
-        commandPR.ExecuteNonQuery();
+        command = new SqlCommand(sqlCommand, connection);
+        command.ExecuteNonQuery();
 
         // Recently Deleted "table"
         CreateRecentlyDeletedTable(sw, connection);
@@ -515,63 +515,63 @@ namespace GMDBSetup
       }
       else
       {
-        string s = "ContactSearchOUs";
-        if (!t.Columns.Contains(s))
+        string columnName = "ContactSearchOUs";
+        if (!t.Columns.Contains(columnName))
         {
           WriteInstallLogLine(sw, "    CreateGMDB - adding column (" +
-            s  + ") to config table");
+            columnName + ") to config table");
 
-          AddColumn(connectString, t, s, "ntext NULL");
+          AddColumn(connectString, t, columnName, "ntext NULL");
         }
-        s = "ExclusionSearchOUs";
-        if (!t.Columns.Contains(s))
+        columnName = "ExclusionSearchOUs";
+        if (!t.Columns.Contains(columnName))
         {
           WriteInstallLogLine(sw, "    CreateGMDB - adding column (" +
-            s + ") to config table");
+            columnName + ") to config table");
 
-          AddColumn(connectString, t, s, "ntext NULL");
+          AddColumn(connectString, t, columnName, "ntext NULL");
         }
-        s = "RemoveIllegalEmailChars";
-        if (!t.Columns.Contains(s))
+        columnName = "RemoveIllegalEmailChars";
+        if (!t.Columns.Contains(columnName))
         {
           WriteInstallLogLine(sw, "    CreateGMDB - adding column (" +
-            s + ") to config table");
+            columnName + ") to config table");
 
           // An added column with a DEFAULT leaves existing rows NULL, because the statement has no
           // WITH VALUES; only new rows get 1.
-          AddColumn(connectString, t, s, "int DEFAULT 1");
+          AddColumn(connectString, t, columnName, "int DEFAULT 1");
         }
-        s = "Title";
-        if (!t.Columns.Contains(s))
+        columnName = "Title";
+        if (!t.Columns.Contains(columnName))
         {
           WriteInstallLogLine(sw, "    CreateGMDB - adding column (" +
-            s + ") to config table");
+            columnName + ") to config table");
 
-          AddColumn(connectString, t, s, "nvarchar(256)");
+          AddColumn(connectString, t, columnName, "nvarchar(256)");
         } 
-        s = "AllowOutlookModify";
-        if (!t.Columns.Contains(s))
+        columnName = "AllowOutlookModify";
+        if (!t.Columns.Contains(columnName))
         {
           WriteInstallLogLine(sw, "    CreateGMDB - adding column (" +
-            s + ") to config table");
+            columnName + ") to config table");
 
-          AddColumn(connectString, t, s, "int DEFAULT 0");
+          AddColumn(connectString, t, columnName, "int DEFAULT 0");
         } 
-        s = "DefaultOutlookModifyValue";
-        if (!t.Columns.Contains(s))
+        columnName = "DefaultOutlookModifyValue";
+        if (!t.Columns.Contains(columnName))
         {
           WriteInstallLogLine(sw, "    CreateGMDB - adding column (" +
-            s + ") to config table");
+            columnName + ") to config table");
 
-          AddColumn(connectString, t, s, "int DEFAULT 0");
+          AddColumn(connectString, t, columnName, "int DEFAULT 0");
         }
-        s = "DontShowChangeMembershipChoice";
-        if (!t.Columns.Contains(s))
+        columnName = "DontShowChangeMembershipChoice";
+        if (!t.Columns.Contains(columnName))
         {
           WriteInstallLogLine(sw, "    CreateGMDB - adding column (" +
-            s + ") to config table");
+            columnName + ") to config table");
 
-          AddColumn(connectString, t, s, "int DEFAULT 0");
+          AddColumn(connectString, t, columnName, "int DEFAULT 0");
         }
 
       }
@@ -596,13 +596,13 @@ namespace GMDBSetup
       }
       else
       {
-        string s = "AllowOutlookModify";
-        if (!t.Columns.Contains(s))
+        string columnName = "AllowOutlookModify";
+        if (!t.Columns.Contains(columnName))
         {
           WriteInstallLogLine(sw, "    CreateGMDB - adding column (" +
-            s + ") to Groups table");
+            columnName + ") to Groups table");
 
-          AddColumn(connectString, t, s, "int DEFAULT 0");
+          AddColumn(connectString, t, columnName, "int DEFAULT 0");
         }
       }
 
@@ -684,15 +684,15 @@ namespace GMDBSetup
     /// <returns></returns>
     private static string GetVDirPath()
     {
-      RegistryKey rk1 =
+      RegistryKey gmpKey =
         Registry.LocalMachine.OpenSubKey(@"Software\Alvoza\GMP",
           RegistryKeyPermissionCheck.ReadSubTree);
 
       // A missing registry key yields null rather than an exception, unlike GetDBLocation.
-      if (rk1 == null)
+      if (gmpKey == null)
         return null;
 
-      return (string)rk1.GetValue("VDIRPATH");
+      return (string)gmpKey.GetValue("VDIRPATH");
     }
     /// <summary>
     /// Install Func
@@ -746,15 +746,15 @@ namespace GMDBSetup
     /// <param name="savedState"></param>
     public override void Commit(System.Collections.IDictionary savedState)
     {
-      // The Site parameter is currently constructed as W3SVC/<digits>
+      // The Site parameter is currently constructed as /LM/W3SVC/<digits>
       string site = Context.Parameters["SITE"];
-      // The SITE value is expected to start with a four-character prefix such as "W3SVC/";
-      // dropping those four characters leaves the site number, e.g. "W3SVC/1" becomes "1". A null
-      // or shorter value throws here, before any log file exists.
+      // Dropping the four-character prefix "/LM/" leaves the site's metabase path, e.g.
+      // "/LM/W3SVC/1" becomes "W3SVC/1". A null or shorter value throws here, before any log
+      // file exists.
       site = site.Remove(0, 4);
 
-      // Combined with the site number this gives a metabase path such as "1/Root/<VDIR>", which is
-      // then prefixed with the IIS ADSI root.
+      // This gives a metabase path such as "W3SVC/1/Root/<VDIR>", which is then prefixed with the
+      // IIS ADSI root.
       string vDir = site + "/Root/" + Context.Parameters["VDIR"];
 
       string vDirFullPath = "IIS://localhost/" + vDir;
