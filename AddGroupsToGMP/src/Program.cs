@@ -107,27 +107,27 @@ namespace AddGroupsToGMP
                 System.Security.Principal.WindowsIdentity currentIdentity = System.Security.Principal.WindowsIdentity.GetCurrent();
 
                 // The account running the tool is recorded as the group's manager.
-                Utilities.ParseAccountName(currentIdentity.Name, out managerDomainName, out managerSamName);
-                Utilities.ParseAccountName(groupAccountName, out groupDomainName, out groupSamName);
+                Utilities.ParseAccountName(currentIdentity.Name, out managerSamName, out managerDomainName);
+                Utilities.ParseAccountName(groupAccountName, out groupSamName, out groupDomainName);
 
 
-                group = new Group(groupDomainName, groupSamName, managerDomainName, managerSamName);
+                group = new Group(groupSamName, groupDomainName, managerSamName, managerDomainName);
                 // A null Name is how a failed add is detected here; no exception is thrown for it.
                 if (group.Name == null)
                 {
-                    Console.WriteLine("FAILURE : Unable to add the group, " + groupSamName +
-                                                 "\\" + groupDomainName + ", to the database.\n");
+                    Console.WriteLine("FAILURE : Unable to add the group, " + groupDomainName +
+                                                 "\\" + groupSamName + ", to the database.\n");
                 }
                 else
                 {
-					Console.WriteLine("Added the group, " + groupSamName +
-                                                 "\\" + groupDomainName + ", to the database.\n");
+					Console.WriteLine("Added the group, " + groupDomainName +
+                                                 "\\" + groupSamName + ", to the database.\n");
                 }
             }
             catch (Exception e)
             {
-                Console.WriteLine("FAILURE : Exception thrown, unable to add the group, " + groupSamName +
-                                             "\\" + groupDomainName + ", to the database.\n");
+                Console.WriteLine("FAILURE : Exception thrown, unable to add the group, " + groupDomainName +
+                                             "\\" + groupSamName + ", to the database.\n");
                 Console.Write(e.ToString());
             }
         }
@@ -179,7 +179,6 @@ namespace AddGroupsToGMP
             string samName = null;
             string domainName = null;
 
-            // The outputs are passed in the opposite order from AddGroup's calls.
             Utilities.ParseAccountName(accountName, out samName, out domainName);
 
             // Rows are keyed by the value parsed into domainName, a backslash and the SID, not by
