@@ -385,16 +385,16 @@ namespace Alvoza
 				return;
 			}
 
-			string safeGroupDomain;
-			safeGroupDomain =
+			string safeGroupSid;
+			safeGroupSid =
 				_Domain + "\\" +
 				_GroupSid;
-			safeGroupDomain = safeGroupDomain.Replace("'", "''");
+			safeGroupSid = safeGroupSid.Replace("'", "''");
 
 			GMPDBConnection connection = new GMPDBConnection("InitGroup");
 			string queryForExtraAttribs =
 				"SELECT EditMode, Description, CoOwnerRights, Flags, AllowOutlookModify FROM dbo.Groups " +
-				"WHERE (GroupSid = '" + safeGroupDomain + "')";
+				"WHERE (GroupSid = '" + safeGroupSid + "')";
 			SqlCommand sqlCommand = new SqlCommand(queryForExtraAttribs, connection.Connection);
 			SqlDataReader reader = sqlCommand.ExecuteReader();
 			if (reader.Read())
@@ -438,7 +438,7 @@ namespace Alvoza
 				int coOwnerRights = (int)_CoOwnerRights;
 				string insertCommand =
 					"INSERT dbo.Groups (GroupSid, EditMode, Description, CoOwnerRights, Flags) VALUES ('" +
-					safeGroupDomain + "', " + editMode.ToString()
+					safeGroupSid + "', " + editMode.ToString()
 					+ ", '', " + coOwnerRights.ToString() + ", " + flags.ToString() + ")";
 				sqlCommand = new SqlCommand(insertCommand, connection.Connection);
 				sqlCommand.ExecuteNonQuery();
@@ -1468,8 +1468,8 @@ namespace Alvoza
 			{
 				if (asEmail)
 				{
-					string email2 = Utilities.GetObjectEmailFromDN(_Owner);
-					emailCollection.Add(email2);
+					string ownerEmail = Utilities.GetObjectEmailFromDN(_Owner);
+					emailCollection.Add(ownerEmail);
 				}
 				else
 				{
@@ -1478,14 +1478,14 @@ namespace Alvoza
 				}
 			}
 
-			string safeGroupDomain =
+			string safeGroupSid =
 				_Domain + "\\" +
 				this._GroupSid;
-			safeGroupDomain = safeGroupDomain.Replace("'", "''");
+			safeGroupSid = safeGroupSid.Replace("'", "''");
 			GMPDBConnection connection = new GMPDBConnection("GetOwnerAndCoOwnersList");
 			string query =
 				"SELECT OwnerSid FROM dbo.CoOwners WHERE (GroupSid = '" +
-				safeGroupDomain + "')";
+				safeGroupSid + "')";
 			SqlCommand sqlCommand = new SqlCommand(query, connection.Connection);
 			SqlDataReader reader = sqlCommand.ExecuteReader();
 			while (reader.Read())

@@ -525,10 +525,10 @@ namespace Alvoza
             GMPDBConnection conn = new GMPDBConnection("GetRequestTypeFromRequestId");
             string getVal = "SELECT RequestType FROM dbo.Requests WHERE (RequestId = " + requestID.ToString() + ")";
             SqlCommand cmd = new SqlCommand(getVal, conn.Connection);
-            SqlDataReader rdr1 = cmd.ExecuteReader();
-            if (rdr1.Read())
+            SqlDataReader rdr = cmd.ExecuteReader();
+            if (rdr.Read())
             {
-                requestType = (RequestType)rdr1.GetInt32(0);
+                requestType = (RequestType)rdr.GetInt32(0);
             }
 
             conn.Close();
@@ -634,19 +634,19 @@ namespace Alvoza
             GMPDBConnection conn = new GMPDBConnection("DenyRequest");
             string getVal = "SELECT GroupSid, MemberSid, RequestorSid, RequestType FROM dbo.Requests WHERE RequestId = " + requestID.ToString();
             SqlCommand cmd = new SqlCommand(getVal, conn.Connection);
-            SqlDataReader rdr1 = cmd.ExecuteReader();
+            SqlDataReader rdr = cmd.ExecuteReader();
                       
             string groupSid = null;
             string memberSid = null;
             string requestorSid = GetTextualSidFromAccountName(requestorAccountName);
             RequestType reqType;
             
-            if (rdr1.Read())
+            if (rdr.Read())
             {
-                groupSid = rdr1.GetString(0);
-                memberSid = rdr1.GetString(1);
-                string storedRequestorSid = rdr1.GetString(2);
-                reqType = (RequestType)rdr1.GetInt32(3);
+                groupSid = rdr.GetString(0);
+                memberSid = rdr.GetString(1);
+                string storedRequestorSid = rdr.GetString(2);
+                reqType = (RequestType)rdr.GetInt32(3);
                 // Get the request type
                 if (reqType == RequestType.Join)
                 {
@@ -710,16 +710,16 @@ namespace Alvoza
             GMPDBConnection conn = new GMPDBConnection("GetRequestInfo");
             string getVal = "SELECT MemberSid, GroupSid FROM dbo.Requests WHERE RequestId = " + requestID;
             SqlCommand cmd = new SqlCommand(getVal, conn.Connection);
-            SqlDataReader rdr1 = cmd.ExecuteReader();
-            if (rdr1.Read())
+            SqlDataReader rdr = cmd.ExecuteReader();
+            if (rdr.Read())
             {
                 // Get the member name
-                string memberSid = rdr1.GetString(0);
+                string memberSid = rdr.GetString(0);
                 string tmpMemberName = Utilities.GetAccountNameFromTextualSid(memberSid);
                 Utilities.ParseAccountName(tmpMemberName, out memberName, out memberDomain);
 
                 // Get the group name
-                string groupSid = rdr1.GetString(1);
+                string groupSid = rdr.GetString(1);
                 GetDNFromTextualSid(memberSid, out memberDN);
                 GetNameAndDomainFromGroupTextualSid(groupSid, out groupName, out groupDomain);
             }
@@ -1484,31 +1484,31 @@ namespace Alvoza
             getVal = "SELECT DLOrgUnit, DLMax, SGOrgUnit, SGMax, DLDefaultType, UseDLPrefix, DLPrefix, SGDefaultType, UseSGPrefix, SGPrefix, EmailSuffix, Flags, DisplayNameSameAsName, EmailSameAsName, NameMin FROM dbo.DomainConfig WHERE (DomainName = '" + tmpDomain + "')";
 
             SqlCommand cmd = new SqlCommand(getVal, conn.Connection);
-            SqlDataReader rdr1 = cmd.ExecuteReader();
-            if (rdr1.Read())
+            SqlDataReader rdr = cmd.ExecuteReader();
+            if (rdr.Read())
             {
-                dlOrgUnit = rdr1.GetString(0);
-                dlMax = rdr1.GetInt32(1);
-                sgOrgUnit = rdr1.GetString(2);
-                sgMax = rdr1.GetInt32(3);
-                dlGroupType = (GroupType)rdr1.GetInt64(4);
-                bool useDLPrefix = rdr1.GetBoolean(5);
+                dlOrgUnit = rdr.GetString(0);
+                dlMax = rdr.GetInt32(1);
+                sgOrgUnit = rdr.GetString(2);
+                sgMax = rdr.GetInt32(3);
+                dlGroupType = (GroupType)rdr.GetInt64(4);
+                bool useDLPrefix = rdr.GetBoolean(5);
                 if (useDLPrefix)
                 {
-                    dlPrefix = rdr1.GetString(6);
+                    dlPrefix = rdr.GetString(6);
                 }
-                sgGroupType = (GroupType)rdr1.GetInt64(7);
-                bool useSGPrefix = rdr1.GetBoolean(8);
+                sgGroupType = (GroupType)rdr.GetInt64(7);
+                bool useSGPrefix = rdr.GetBoolean(8);
                 if (useSGPrefix)
                 {
-                    sgPrefix = rdr1.GetString(9);
+                    sgPrefix = rdr.GetString(9);
                 }
-                mailSuffix = rdr1.GetString(10);
-                domainFlags = rdr1.GetInt32(11);
+                mailSuffix = rdr.GetString(10);
+                domainFlags = rdr.GetInt32(11);
 
-                displayNameSameAsName = rdr1.GetBoolean(12);
-                emailSameAsName = rdr1.GetBoolean(13);
-                minName = rdr1.GetInt32(14);
+                displayNameSameAsName = rdr.GetBoolean(12);
+                emailSameAsName = rdr.GetBoolean(13);
+                minName = rdr.GetInt32(14);
             }
             else
             {

@@ -186,8 +186,8 @@ namespace ChangeOutlookSetting
                 string filterName = EscapeLdapFilterValue(accountName);
                 // Matches on either sAMAccountName or name, and FindOne takes the first hit if
                 // both match different groups.
-                string searchPath = "(&(objectCategory=group)(objectClass=group)(|(sAMAccountName=" + filterName + ")(name=" + filterName + ")))";
-                DirectorySearcher searcher = new DirectorySearcher(entryRoot, searchPath);
+                string filter = "(&(objectCategory=group)(objectClass=group)(|(sAMAccountName=" + filterName + ")(name=" + filterName + ")))";
+                DirectorySearcher searcher = new DirectorySearcher(entryRoot, filter);
                 SearchResult result = searcher.FindOne();
                 searcher.Dispose();
                 entryRoot.Dispose();
