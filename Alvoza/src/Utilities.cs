@@ -1180,8 +1180,8 @@ namespace Alvoza
 
             string tmpOwnerSid = ownerSid.Replace("'", "''");
             string tmpGroupSid = groupSid.Replace("'", "''");
-            string addValue = "DELETE FROM dbo.CoOwners WHERE (OwnerSid = '" + tmpOwnerSid + "') AND ( GroupSid = '" + tmpGroupSid + "')";
-            SqlCommand cmd = new SqlCommand(addValue, conn.Connection);
+            string deleteValue = "DELETE FROM dbo.CoOwners WHERE (OwnerSid = '" + tmpOwnerSid + "') AND ( GroupSid = '" + tmpGroupSid + "')";
+            SqlCommand cmd = new SqlCommand(deleteValue, conn.Connection);
             cmd.ExecuteNonQuery();
             conn.Close();
 
